@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace ModuleClient.Profile
+{
+    public class StreamString
+    {
+        private readonly Stream _ioStream;
+        private readonly UnicodeEncoding _streamEncoding;
+
+        public StreamString(Stream ioStream)
+        {
+            _ioStream = ioStream;
+            _streamEncoding = new UnicodeEncoding();
+        }
+
+        /// <summary>
+        /// Считывает строку из потока
+        /// </summary>
+        /// <returns></returns>
+        public string ReadString()
+        {
+            int len = _ioStream.ReadByte() * 256;
+            len += _ioStream.ReadByte();
+            var inBuffer = new byte[len];
+            _ioStream.Read(inBuffer, 0, len);
+
+            return _streamEncoding.GetString(inBuffer);
+        }
+
+        /// <summary>
+        /// Записывает строку в поток
+        /// </summary>
+        /// <param name="outString"></param>
+        /// <returns></returns>
+        public int WriteString(string outString)
+        {
+            byte[] outBuffer = _streamEncoding.GetBytes(outString);
+            int len = outBuffer.Length;
+            if (len > UInt16.MaxValue)
+            {
+                len = (int)UInt16.MaxValue;
+            }
+            _ioStream.WriteByte((byte)(len / 256));
+            _ioStream.WriteByte((byte)(len & 255));
+            _ioStream.Write(outBuffer, 0, len);
+            _ioStream.Flush();
+
+            return outBuffer.Length + 2;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics;
+
+namespace ModuleUpdate.Core
+{
+    public static class Log
+    {
+        /// <summary>
+        /// Level 1 is written as Warning, 2 as Error, and any other value as Info.
+        /// </summary>
+        public static void WriteLog(string message, int level = 0)
+        {
+            var prefix = " Info: ";
+            switch (level)
+            {
+                case 1:
+                    prefix = " Warning: ";
+                    break;
+                case 2:
+                    prefix = " Error: ";
+                    break;
+            }
+
+            Trace.WriteLine(DateTime.Now + " Updater" + prefix + message);
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using ModuleUpdate.Core;
+
+namespace ModuleUpdate.Net
+{
+    public class NetCore 
+    {
+        /// <summary>
+        /// Shared helpers for the server's TCP exchange, where every message is answered by a
+        /// one-byte acknowledgement.
+        /// </summary>
+        protected const string MagicWord = "LanraZo";
+        protected const int BufferLength = 4096;
+
+        protected void WriteLog(string message, int level = 0)
+        {
+            Log.WriteLog("Network module (server): " + message, level);
+        }
+
+        #region NetFunctions
+        protected void NetWaitData(TcpClient client, int timeInSeconds)
+        {
+            // The sleep begins at 10 ms and grows by 1 ms on each pass, and the timeout is judged
+            // by counter*100, not by the time actually slept.
+            int counter = 10;
+            while(client.Available == 0)
+            {
+                var bytes = new byte[1];
+                // A zero-byte send is used to probe the link, so that a dropped connection shows
+                // in Connected.
+                client.Client.Send(bytes, 0, SocketFlags.None);
+                if (!client.Connected || counter*100 > timeInSeconds*1000)
+                {
+                    WriteLog("Время ожидания данных истекло.", 1);
+                    throw new Exception();
+                }
+                Thread.Sleep(counter);
+                counter ++;
+            }
+        }
+
+        protected void NetWrite(TcpClient client, string writeData)
+        {
+            try
+            {
+                if (writeData.Length > 0)
+                {
+                    // Uses the system default code page, so both ends have to share the same
+                    // encoding.
+                    var bytes = Encoding.Default.GetBytes(writeData);
+                    client.Client.Send(bytes);
+                    // Blocks until the peer sends its one-byte acknowledgement or 120 s run out;
+                    // an empty string is never sent and never waits.
+                    NetWaitData(client, 120);
+                    var g = new byte[1];
+                    client.Client.Receive(g);
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteLog("Ошибка при отправке сообщения: " + ex.Message, 2);
+                throw;
+            }
+        }
+
+        protected string NetRead(TcpClient client)
+        {
+            try
+            {
+                NetWaitData(client, 1800);
+
+                var g = new byte[1024];
+                var data = new StringBuilder();
+                // Reads until no bytes are left; NetWaitData on each pass throws if it has to
+                // wait, so a message has to arrive whole before the loop ends.
+                while(client.Available > 0)
+                {
+                    NetWaitData(client, 120);
+                    var leg = client.Client.Receive(g);
+                    data.Append(Encoding.Default.GetString(g, 0, leg));
+                }
+                
+                var c = new byte[1];
+                c[0] = 1;
+                // Acknowledges receipt with byte 1, which NetWrite on the other end waits for.
+                client.Client.Send(c);
+                return data.ToString();
+            }
+            catch (Exception ex)
+            {
+                WriteLog("Ошибка при принятии сообщения: " + ex.Message, 2);
+                throw;
+            }
+        }
+
+        protected void NetCloseConnection(TcpClient client)
+        {
+            try
+            {
+                client.Client.Close();
+            }
+            catch (Exception)
+            {
+                WriteLog("Ошибка закрытия соединения клиента " + client.Client.RemoteEndPoint + ".", 2);
+            }
+        }
+        #endregion
+    }
+}

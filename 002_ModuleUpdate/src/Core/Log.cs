@@ -5,6 +5,10 @@ namespace ModuleUpdate.Core
 {
     public static class Log
     {
+        public const int LogWarning = 1;
+        public const int LogError = 2;
+        public const int LogFatalError = 2;
+
         /// <summary>
         /// Level 1 is written as Warning, 2 as Error, and any other value as Info.
         /// </summary>

@@ -5,7 +5,7 @@ namespace ModuleUpdate.Period
     /// <summary>
     /// One-time schedule that always returns the fixed date, whatever the last update was.
     /// </summary>
-    public class PeriodDate : IPeriod
+    public partial class PeriodDate : IPeriod
     {
         private const int Type = PeriodType.Date;
         private DateTime _date;

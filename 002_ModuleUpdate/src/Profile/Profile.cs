@@ -699,11 +699,6 @@ namespace ModuleUpdate.Profile
             {
                 _fileScript.ReGenerate();
                 _fileScript.Save(_system.GetConfig().ProfilesPath + "\\" + _filename + ".scn");
-                var file = new SFile(_system.GetConfig().ProfilesPath + "\\" + _filename);
-                
-                file.GenerateHash();
-                
-                Hash = file.GetHash();
             }
             catch (Exception)
             {
@@ -733,6 +728,10 @@ namespace ModuleUpdate.Profile
                 _lastUpdateTime = DateTime.Now;
                 _statistic.AddLine(this);
                 Save();
+                // Хеш считается по уже сохранённому файлу профиля, который и получит клиент.
+                var file = new SFile(_system.GetConfig().ProfilesPath + "\\" + _filename);
+                file.GenerateHash();
+                Hash = file.GetHash();
                 _status = Status_.Sync;
             }
             catch (Exception)

@@ -17,4 +17,15 @@ namespace ModuleUpdate.Profile
         [Description("Готов к обновлению")]
         Ready = 3
     }
+
+    /// <summary>
+    /// Значения статуса в виде чисел, с которыми сравнивается поле статуса профиля и клиента.
+    /// </summary>
+    public static class Status_
+    {
+        public const int Unstable = (int)Status.Unstable;
+        public const int Sync = (int)Status.Sync;
+        public const int Prepare = (int)Status.Prepare;
+        public const int Ready = (int)Status.Ready;
+    }
 }

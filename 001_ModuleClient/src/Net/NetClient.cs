@@ -205,7 +205,7 @@ namespace ModuleClient.Net
                     NetWrite(_client, "UpdateNowPlease");
                     foreach (Profile.Profile t in _profileCollection)
                     {
-                        NetWrite(_client, t.Name + ".prf");
+                        NetWrite(_client, t.GetFilename());
                     }
 
                     _profileCollection.Clear();

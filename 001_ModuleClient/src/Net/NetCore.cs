@@ -11,7 +11,7 @@ namespace ModuleClient.Net
     /// </summary>
     public class NetCore
     {
-        protected const string MagicWord = "GameX"; //Волшебные слова. Нужно прочитать, чтобы поговорить с сервером.
+        protected const string MagicWord = "LanraZo"; //Волшебные слова. Нужно прочитать, чтобы поговорить с сервером.
         protected const int BufferLength = 4096; //Размер файлового обработчика
 
         /// <summary>

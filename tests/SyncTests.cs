@@ -68,15 +68,19 @@ namespace Tests
 
         /// <summary>
         /// Starts a client, lets its first session fetch the profile file, then asks for the
-        /// profile's update now.
+        /// profile's update now, through the profile or through the manager. The client's loop
+        /// would wait a minute otherwise.
         /// </summary>
-        private static ModuleClient.Core.System StartAndUpdateNow(ModuleUpdate.Core.System server, int port)
+        private static ModuleClient.Core.System StartAndUpdateNow(ModuleUpdate.Core.System server, int port, bool byProfile)
         {
             var client = Parts.StartClient(port);
             Parts.WaitSession(server, 1);
             Assert.Equal(File.ReadAllBytes(@"sprofiles\main.xml"), File.ReadAllBytes(@"cprofiles\main.xml"));
             var manager = client.GetManagerProfile();
-            manager.UpdateNow(new List<ModuleClient.Profile.Profile> { manager.GetProfile("main.xml") });
+            if (byProfile)
+                manager.GetProfile("main.xml").UpdateNow();
+            else
+                manager.UpdateNow(new List<ModuleClient.Profile.Profile> { manager.GetProfile("main.xml") });
             return client;
         }
 
@@ -96,7 +100,7 @@ namespace Tests
                     Assert.Equal(Files.Md5(@"sprofiles\main.xml"), profile.Hash);
                     Assert.True(profile.LastUpdateTime > DateTime.Now.AddMinutes(-1));
 
-                    var client = StartAndUpdateNow(server, port);
+                    var client = StartAndUpdateNow(server, port, false);
                     Files.Wait(() => File.Exists(@"C:\client\out\sub\b.txt") && shell.Signals.Count == 2);
                     client.Stop();
                     Assert.Equal("first", File.ReadAllText(@"C:\client\out\a.txt"));
@@ -121,7 +125,7 @@ namespace Tests
                 try
                 {
                     Files.Write(@"C:\data\src\a.txt", "changed after the scenario");
-                    var client = StartAndUpdateNow(server, port);
+                    var client = StartAndUpdateNow(server, port, true);
                     Files.Wait(() => server.GetClient(1).ResultCollection.Count == 1);
                     Parts.WaitSession(server, 1);
                     client.Stop();

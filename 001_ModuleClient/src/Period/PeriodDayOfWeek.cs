@@ -82,19 +82,9 @@ namespace ModuleClient.Period
                     // is still ahead of the last update.
                     if (lastDateDayOfWeek == i)// We are in the day of execution program.
                     {
-                        // Hours, minutes and seconds are compared one field at a time, not as a
-                        // whole time. For example, with the slot at 10:30 and a last update at
-                        // 11:05, the minute test (5 < 30) still returns 10:30 that same day, which
-                        // is earlier than the last update.
-                        if (lastDate.Hour < _span.Hours)
-                        {
-                            return new DateTime(lastDate.Year, lastDate.Month, lastDate.Day, _span.Hours, _span.Minutes, _span.Seconds);
-                        }
-                        if (lastDate.Minute < _span.Minutes)
-                        {
-                            return new DateTime(lastDate.Year, lastDate.Month, lastDate.Day, _span.Hours, _span.Minutes, _span.Seconds);
-                        }
-                        if (lastDate.Second < _span.Seconds)
+                        // The time of day is compared as a whole: with the slot at 10:30 and a last
+                        // update at 11:05 the search moves on to later days.
+                        if (lastDate.TimeOfDay < _span)
                         {
                             return new DateTime(lastDate.Year, lastDate.Month, lastDate.Day, _span.Hours, _span.Minutes, _span.Seconds);
                         }

@@ -627,6 +627,7 @@ namespace ModuleClient.Profile
         /// </summary>
         public void UpdateNow()
         {
+            _system.GetNetWork().UpdateNow(new List<Profile> { this });
         }
     }
 }

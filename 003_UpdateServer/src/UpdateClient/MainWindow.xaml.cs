@@ -68,7 +68,7 @@ namespace UpdateClient
 
             // The tray icon must exist before InitializeComponent, because Loaded, Closing and the
             // background-start branch below all touch _notifyIcon.
-            _notifyIcon = new System.Windows.Forms.NotifyIcon { Icon = Resources.app }; 
+            _notifyIcon = new System.Windows.Forms.NotifyIcon { Icon = Properties.Resources.app }; 
                                                                                         
             _notifyIcon.MouseDoubleClick += NotifyIconBalloonTipClicked;
 

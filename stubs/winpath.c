@@ -63,49 +63,49 @@ static mode_t mode_of(int flags, va_list ap)
     return (flags & (O_CREAT | O_TMPFILE)) ? (mode_t)va_arg(ap, int) : 0;
 }
 
+/* The fixed path; for O_CREAT of a path that held a "\" its parents are made first. */
+static const char *fix_create(const char *path, int flags, char *buf)
+{
+    const char *p = fix(path, buf);
+    if (p != path && (flags & O_CREAT))
+        make_parents(p);
+    return p;
+}
+
 int open(const char *path, int flags, ...)
 {
     char buf[PATH_MAX];
-    const char *p = fix(path, buf);
     va_list ap;
     mode_t mode;
     REAL(open);
     va_start(ap, flags);
     mode = mode_of(flags, ap);
     va_end(ap);
-    if (p != path && (flags & O_CREAT))
-        make_parents(p);
-    return real_open(p, flags, mode);
+    return real_open(fix_create(path, flags, buf), flags, mode);
 }
 
 int open64(const char *path, int flags, ...)
 {
     char buf[PATH_MAX];
-    const char *p = fix(path, buf);
     va_list ap;
     mode_t mode;
     REAL(open64);
     va_start(ap, flags);
     mode = mode_of(flags, ap);
     va_end(ap);
-    if (p != path && (flags & O_CREAT))
-        make_parents(p);
-    return real_open64(p, flags, mode);
+    return real_open64(fix_create(path, flags, buf), flags, mode);
 }
 
 int openat(int dirfd, const char *path, int flags, ...)
 {
     char buf[PATH_MAX];
-    const char *p = fix(path, buf);
     va_list ap;
     mode_t mode;
     REAL(openat);
     va_start(ap, flags);
     mode = mode_of(flags, ap);
     va_end(ap);
-    if (p != path && (flags & O_CREAT))
-        make_parents(p);
-    return real_openat(dirfd, p, flags, mode);
+    return real_openat(dirfd, fix_create(path, flags, buf), flags, mode);
 }
 
 int mkdir(const char *path, mode_t mode)

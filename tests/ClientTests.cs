@@ -134,6 +134,7 @@ namespace Tests
                 Assert.Equal("ready", File.ReadAllText(@"C:\client\out\ready.txt"));
                 Assert.Equal("new", File.ReadAllText(@"C:\client\out\sub\new.txt"));
                 Assert.False(Directory.Exists(@"ctmp\main.xml.scn_data"));
+                Files.Wait(() => shell.Signals.Count == 2);
                 Assert.Equal(new uint[] { 1149763586, 1149763587 }, shell.Signals);
 
                 File.Delete(@"C:\client\out\sub\new.txt");

@@ -74,10 +74,25 @@ namespace Tests
         public static void Wait(Func<bool> condition, int seconds = 30)
         {
             var end = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
+            while (!Holds(condition))
             {
                 Assert.True(DateTime.Now < end, "Не дождались.");
                 Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// A list that another thread changes while the condition reads it counts as not yet.
+        /// </summary>
+        private static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
             }
         }
     }
@@ -115,10 +130,27 @@ namespace Tests
         public void Dispose()
         {
             _stop = true;
-            using (var pipe = new NamedPipeClientStream(".", "ShellPipe", PipeDirection.Out))
+            // The listener may be between two pipes: try again until one takes the last signal.
+            for (int attempt = 0; ; attempt++)
             {
-                pipe.Connect(1000);
-                pipe.Write(new byte[4], 0, 4);
+                try
+                {
+                    using (var pipe = new NamedPipeClientStream(".", "ShellPipe", PipeDirection.Out))
+                    {
+                        pipe.Connect(1000);
+                        pipe.Write(new byte[4], 0, 4);
+                    }
+                    return;
+                }
+                catch (TimeoutException)
+                {
+                    return;
+                }
+                catch (IOException)
+                {
+                    if (attempt == 5) throw;
+                    Thread.Sleep(200);
+                }
             }
         }
     }

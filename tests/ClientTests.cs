@@ -20,9 +20,9 @@ namespace Tests
         /// <summary>
         /// Writes a client profile file and the list that names it.
         /// </summary>
-        private static void ClientProfile(string name, string hash = null)
+        private static void ClientProfile(string name)
         {
-            Files.Write(@"cprofiles\" + name, "<Profile><ProfileInfo autoUpdate=\"True\" lastUpdateTime=\"" + Parts.Past +
+            File.WriteAllText(@"cprofiles\" + name, "<Profile><ProfileInfo autoUpdate=\"True\" lastUpdateTime=\"" + Parts.Past +
                                               "\" name=\"" + name + "\" description=\"\" period=\"0\"/>" + Block + "</Profile>");
         }
 
@@ -44,8 +44,8 @@ namespace Tests
             using (new WorkFolder())
             {
                 ClientProfile("main.xml");
-                Files.Write("cprofiles.xml", "<ProfileCollection><Profile filename=\"main.xml\"/></ProfileCollection>");
-                Files.Write("files.flist", "<FileList><LFile path=\"c:\\client\\out\\sub\" active=\"False\" profile=\"main.xml\"/></FileList>");
+                File.WriteAllText("cprofiles.xml", "<ProfileCollection><Profile filename=\"main.xml\"/></ProfileCollection>");
+                File.WriteAllText("files.flist", "<FileList><LFile path=\"c:\\client\\out\\sub\" active=\"False\" profile=\"main.xml\"/></FileList>");
                 var client = StartAlone();
                 var profile = client.GetManagerProfile().GetProfile("main.xml");
                 Assert.True(profile.AutoUpdate);
@@ -85,7 +85,7 @@ namespace Tests
                     ClientProfile(name);
                     manager.AddProfile(name);
                 }
-                Files.Write("list.xml", "<Profiles><Profile filename=\"keep.xml\" hash=\"" + Files.Md5(@"cprofiles\keep.xml") + "\"/>" +
+                File.WriteAllText("list.xml", "<Profiles><Profile filename=\"keep.xml\" hash=\"" + Files.Md5(@"cprofiles\keep.xml") + "\"/>" +
                                         "<Profile filename=\"changed.xml\" hash=\"other\"/><Profile filename=\"new.xml\" hash=\"h\"/></Profiles>");
 
                 Assert.Equal(new[] { "changed.xml", "new.xml" }, manager.GetNewProfiles("list.xml"));
@@ -101,15 +101,11 @@ namespace Tests
         /// </summary>
         private static UpdateProcess LoadScenario(ModuleClient.Core.System client)
         {
-            Files.Write(@"C:\client\out\right.txt", "right");
-            Files.Write(@"ctmp\main.xml.scn_data\1", "ready");
-            Files.Write("expected", "new");
+            File.WriteAllText(@"C:\client\out\right.txt", "right");
+            File.WriteAllText(@"ctmp\main.xml.scn_data\1", "ready");
             Func<string, string, string> file = (name, text) =>
-            {
-                Files.Write("expected", text);
-                return "<SFile filename=\"C:\\data\\src\\" + name + "\" hash=\"" + Files.Md5("expected") + "\" size=\"1\" clientPath=\"out\\" + name + "\"/>";
-            };
-            Files.Write(@"ctmp\main.xml.scn", "<Scenario><Profile filename=\"main.xml\"/>" + file("right.txt", "right") +
+                "<SFile filename=\"C:\\data\\src\\" + name + "\" hash=\"" + Files.TextMd5(text) + "\" size=\"1\" clientPath=\"out\\" + name + "\"/>";
+            File.WriteAllText(@"ctmp\main.xml.scn", "<Scenario><Profile filename=\"main.xml\"/>" + file("right.txt", "right") +
                                               file("ready.txt", "ready") + file(@"sub\new.txt", "new") + "</Scenario>");
             var process = client.GetUpdateProcess();
             process.Load("main.xml.scn");
@@ -128,7 +124,7 @@ namespace Tests
                 var asked = process.PopFile();
                 Assert.Null(process.PopFile());
                 Assert.Equal(@"C:\data\src\sub\new.txt", asked.ClientPath);
-                Files.Write(asked.GetNameTemp(), "new");
+                File.WriteAllText(asked.GetNameTemp(), "new");
 
                 Assert.Equal(0, process.Fixed());
                 Assert.Equal("ready", File.ReadAllText(@"C:\client\out\ready.txt"));
@@ -140,7 +136,7 @@ namespace Tests
                 File.Delete(@"C:\client\out\sub\new.txt");
                 process = LoadScenario(client);
                 asked = process.PopFile();
-                Files.Write(asked.GetNameTemp(), "broken");
+                File.WriteAllText(asked.GetNameTemp(), "broken");
                 Assert.Equal(1, process.Fixed());
                 var failed = XDocument.Load(process.GetResult()).Root.Elements("SFile").Single();
                 Assert.Equal(@"out\sub\new.txt", (string)failed.Attribute("clientPath"));
@@ -177,7 +173,7 @@ namespace Tests
                     new LDir { Path = @"c:\client\out\sub1", Active = true, CurrentProfile = profile },
                     new LDir { Path = @"c:\client\out\sub2", Active = false, CurrentProfile = profile }
                 });
-                Files.Write("main.scn", "<Scenario><Profile filename=\"main.xml\"/>" +
+                File.WriteAllText("main.scn", "<Scenario><Profile filename=\"main.xml\"/>" +
                                         "<SFile filename=\"a\" hash=\"h\" size=\"1\" clientPath=\"out\\sub1\\a.txt\"/>" +
                                         "<SFile filename=\"b\" hash=\"h\" size=\"1\" clientPath=\"out\\sub2\\b.txt\"/></Scenario>");
                 var script = new FileScript(client.GetUpdateProcess());
@@ -213,7 +209,7 @@ namespace Tests
                 }) { IsBackground = true };
                 listener.Start();
 
-                Files.Write(@"C:\client\a.txt", "locked");
+                File.WriteAllText(@"C:\client\a.txt", "locked");
                 var files = new[] { new SFile(@"C:\client\a.txt", null) };
                 var killer = new Killer(null);
                 using (File.Open(@"C:\client\a.txt", FileMode.Open, FileAccess.Read, FileShare.None))

@@ -38,16 +38,23 @@ namespace Tests
 
     public static class Files
     {
-        public static void Write(string path, string text)
-        {
-            File.WriteAllText(path, text);
-        }
-
         public static string Md5(string path)
         {
+            return Md5(File.ReadAllBytes(path));
+        }
+
+        /// <summary>
+        /// The md5 of a text as File.WriteAllText writes it.
+        /// </summary>
+        public static string TextMd5(string text)
+        {
+            return Md5(Encoding.UTF8.GetBytes(text));
+        }
+
+        private static string Md5(byte[] data)
+        {
             using (var md5 = MD5.Create())
-            using (var stream = File.OpenRead(path))
-                return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLower();
+                return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLower();
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace Tests
 
         public static ModuleUpdate.Core.System StartServer(int port)
         {
-            Files.Write("server.xml", "<SysConfig><SourceDir dir=\"C:\\data\"/><Address arg=\"127.0.0.1\"/>" +
+            File.WriteAllText("server.xml", "<SysConfig><SourceDir dir=\"C:\\data\"/><Address arg=\"127.0.0.1\"/>" +
                                       "<Port arg=\"" + port + "\"/><Profiles path=\"sprofiles\"/>" +
                                       "<FileProfile filename=\"sprofiles.xml\"/><FileClients filename=\"clients.xml\"/></SysConfig>");
             var system = new ModuleUpdate.Core.System();
@@ -30,17 +30,17 @@ namespace Tests
         public static void ServerProfile(string name, string info)
         {
             Directory.CreateDirectory("sprofiles");
-            Files.Write(@"sprofiles\" + name + ".xml",
+            File.WriteAllText(@"sprofiles\" + name + ".xml",
                         "<Profile><ProfileInfo name=\"" + name + "\" description=\"\" " + info + "/>" +
                         "<Block directory=\"src\" outDirectory=\"out\"><Mask text=\"*.*\"/></Block></Profile>");
-            Files.Write("sprofiles.xml", "<ProfileCollection>" +
+            File.WriteAllText("sprofiles.xml", "<ProfileCollection>" +
                         string.Concat(Directory.GetFiles("sprofiles", "*.xml").Select(f => "<Profile filename=\"" + Path.GetFileName(f) + "\"/>")) +
                         "</ProfileCollection>");
         }
 
         public static ModuleClient.Core.System StartClient(int port)
         {
-            Files.Write("client.xml", "<SysConfig><TargetDir dir=\"C:\\client\"/><FileProfile filename=\"cprofiles.xml\"/>" +
+            File.WriteAllText("client.xml", "<SysConfig><TargetDir dir=\"C:\\client\"/><FileProfile filename=\"cprofiles.xml\"/>" +
                                       "<Address arg=\"127.0.0.1\"/><Port arg=\"" + port + "\"/><ProfilesPath arg=\"cprofiles\"/>" +
                                       "<TimeoutFiles arg=\"1\"/><Tmp arg=\"ctmp\"/></SysConfig>");
             var system = new ModuleClient.Core.System();

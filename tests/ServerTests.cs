@@ -17,9 +17,9 @@ namespace Tests
         {
             using (new WorkFolder())
             {
-                Files.Write(@"C:\data\src\a.txt", "first");
+                File.WriteAllText(@"C:\data\src\a.txt", "first");
                 Directory.CreateDirectory(@"C:\data\src\sub");
-                Files.Write(@"C:\data\src\sub\b.txt", "second");
+                File.WriteAllText(@"C:\data\src\sub\b.txt", "second");
                 var system = Parts.StartServer(Files.FreePort());
                 try
                 {
@@ -122,7 +122,7 @@ namespace Tests
         {
             using (new WorkFolder())
             {
-                Files.Write("clients.xml", "<ClientCollection><Config counter=\"5\"/>" +
+                File.WriteAllText("clients.xml", "<ClientCollection><Config counter=\"5\"/>" +
                                            "<Client id=\"4\" name=\"a\" description=\"\" ip=\"\" status=\"1\"/></ClientCollection>");
                 var clients = new ClientList(null);
                 clients.Load("clients.xml");
@@ -130,7 +130,7 @@ namespace Tests
                 Assert.Equal(5u, clients.CreateClient("ip").Id);
                 Assert.Equal(6u, clients.CreateClient("ip").Id);
 
-                Files.Write("clients.xml", "<ClientCollection><Config counter=\"0\"/></ClientCollection>");
+                File.WriteAllText("clients.xml", "<ClientCollection><Config counter=\"0\"/></ClientCollection>");
                 clients = new ClientList(null);
                 clients.Load("clients.xml");
                 Assert.Equal(1u, clients.CreateClient("ip").Id);

@@ -35,7 +35,7 @@ namespace Tests
                     Assert.Equal("1", (string)XDocument.Load("MyClient.xml").Root.Element("Client").Attribute("id"));
                     Assert.Equal(new[] { "1" }, ServerClientIds());
 
-                    Files.Write("MyClient.xml", "<SysConfig><Client id=\"7\" name=\"pc\"/></SysConfig>");
+                    File.WriteAllText("MyClient.xml", "<SysConfig><Client id=\"7\" name=\"pc\"/></SysConfig>");
                     client = Parts.StartClient(port);
                     Parts.WaitSession(server, 2);
                     client.Stop();
@@ -55,9 +55,9 @@ namespace Tests
         /// </summary>
         private static ModuleUpdate.Core.System StartPublished(int port, out Profile profile)
         {
-            Files.Write(@"C:\data\src\a.txt", "first");
+            File.WriteAllText(@"C:\data\src\a.txt", "first");
             Directory.CreateDirectory(@"C:\data\src\sub");
-            Files.Write(@"C:\data\src\sub\b.txt", "second");
+            File.WriteAllText(@"C:\data\src\sub\b.txt", "second");
             Parts.ServerProfile("main", "autoUpdate=\"True\" lastUpdateTime=\"" + Parts.Past + "\" period=\"21.00:00:00\" baseProfile=\"True\"");
             var server = Parts.StartServer(port);
             var published = server.GetManagerProfile().GetProfile("main.xml");
@@ -124,7 +124,7 @@ namespace Tests
                 var server = StartPublished(port, out profile);
                 try
                 {
-                    Files.Write(@"C:\data\src\a.txt", "changed after the scenario");
+                    File.WriteAllText(@"C:\data\src\a.txt", "changed after the scenario");
                     var client = StartAndUpdateNow(server, port, true);
                     Files.Wait(() => server.GetClient(1).ResultCollection.Count == 1);
                     Parts.WaitSession(server, 1);
@@ -152,8 +152,8 @@ namespace Tests
         {
             var asked = new List<string>();
             var scenario = "<Scenario><Profile filename=\"" + profileFile + "\"/>" +
-                           "<SFile filename=\"out\\a.txt\" hash=\"" + Md5Of("pushed") + "\" size=\"6\" clientPath=\"x\"/>" +
-                           "<SFile filename=\"out\\c.txt\" hash=\"" + Md5Of("same") + "\" size=\"4\" clientPath=\"x\"/></Scenario>";
+                           "<SFile filename=\"out\\a.txt\" hash=\"" + Files.TextMd5("pushed") + "\" size=\"6\" clientPath=\"x\"/>" +
+                           "<SFile filename=\"out\\c.txt\" hash=\"" + Files.TextMd5("same") + "\" size=\"4\" clientPath=\"x\"/></Scenario>";
             using (var raw = new RawClient(port))
             {
                 raw.Send("LanraZo");
@@ -171,19 +171,13 @@ namespace Tests
             return asked;
         }
 
-        private static string Md5Of(string text)
-        {
-            File.WriteAllText("md5.tmp", text);
-            return Files.Md5("md5.tmp");
-        }
-
         [Fact]
         public void Files_pushed_by_a_client_land_in_a_writable_profile_only()
         {
             using (new WorkFolder())
             {
-                Files.Write(@"C:\data\src\a.txt", "first");
-                Files.Write(@"C:\data\src\c.txt", "same");
+                File.WriteAllText(@"C:\data\src\a.txt", "first");
+                File.WriteAllText(@"C:\data\src\c.txt", "same");
                 Parts.ServerProfile("main", "autoUpdate=\"False\" lastUpdateTime=\"" + Parts.Past + "\" period=\"0\"");
                 Parts.ServerProfile("locked", "autoUpdate=\"False\" lastUpdateTime=\"" + Parts.Past + "\" period=\"0\" readOnly=\"True\"");
                 int port = Files.FreePort();
@@ -198,7 +192,7 @@ namespace Tests
                     Assert.Equal("pushed", File.ReadAllText(@"C:\data\src\a.txt"));
                     var saved = new FileScript();
                     saved.Load(@"sprofiles\main.xml.scn");
-                    Assert.Equal(Md5Of("pushed"), saved.GetFileCollection().Single(f => f.ClientPath == @"out\a.txt").GetHash());
+                    Assert.Equal(Files.TextMd5("pushed"), saved.GetFileCollection().Single(f => f.ClientPath == @"out\a.txt").GetHash());
                     Assert.True(File.Exists(@"C:\data\src\c.txt"));
                 }
                 finally
@@ -213,8 +207,8 @@ namespace Tests
         {
             using (new WorkFolder())
             {
-                Files.Write(@"C:\data\src\a.txt", "first");
-                Files.Write("clients.xml", "<ClientCollection><Config counter=\"3\"/>" +
+                File.WriteAllText(@"C:\data\src\a.txt", "first");
+                File.WriteAllText("clients.xml", "<ClientCollection><Config counter=\"3\"/>" +
                                            "<Client id=\"1\" name=\"a\" description=\"\" ip=\"\" status=\"1\"/>" +
                                            "<Client id=\"2\" name=\"b\" description=\"\" ip=\"\" status=\"0\"/></ClientCollection>");
                 Parts.ServerProfile("main", "autoUpdate=\"False\" lastUpdateTime=\"" + Parts.Past + "\" period=\"0\" baseProfile=\"True\"");
@@ -241,7 +235,7 @@ namespace Tests
         {
             using (new WorkFolder())
             {
-                Files.Write(@"C:\data\src\a.txt", "first");
+                File.WriteAllText(@"C:\data\src\a.txt", "first");
                 var server = Parts.StartServer(Files.FreePort());
                 var client = server.GetClientCollection().CreateClient("pc", "описание", false, "127.0.0.1", 1);
                 var profile = server.GetManagerProfile().AddProfile("main", true, "основной");

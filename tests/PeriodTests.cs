@@ -64,7 +64,8 @@ namespace Tests
         public void Server_next_dates()
         {
             Assert.Equal(Date.AddHours(26), Server("21.02:00:00", Date));
-            Assert.Equal(Date, Server("1" + Date, Date.AddDays(5)));
+            Assert.Equal(Date, Server("1" + Date, Date.AddDays(-1)));
+            Assert.Equal(DateTime.MaxValue, Server("1" + Date, Date.AddDays(5)));
             Assert.Equal(new DateTime(2025, 3, 12, 8, 30, 0), Server("42.08:30:00", Date));
             Assert.Equal(DateTime.MaxValue, Server("0", Date));
             // Wednesday only: before the slot that day, then after it into the next week.

@@ -3,7 +3,7 @@ using System;
 namespace ModuleUpdate.Period
 {
     /// <summary>
-    /// One-time schedule that always returns the fixed date, whatever the last update was.
+    /// One-time schedule: the fixed date until the last update is past it, then never.
     /// </summary>
     public partial class PeriodDate : IPeriod
     {
@@ -13,7 +13,7 @@ namespace ModuleUpdate.Period
         public PeriodDate()
         {
             // The default date is long past, so an auto-update profile with this period counts as
-            // due at every check.
+            // due until its first update.
             _date = new DateTime(1990, 1, 1);
         }
 
@@ -29,7 +29,7 @@ namespace ModuleUpdate.Period
 
         public DateTime GetNextDate(DateTime lastDate, DateTime currentDate)
         {
-            return _date;
+            return lastDate > _date ? DateTime.MaxValue : _date;
         }
 
         public void Parse(string value)

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using ModuleClient.FileList;
@@ -88,9 +91,29 @@ namespace Tests
                 File.WriteAllText("list.xml", "<Profiles><Profile filename=\"keep.xml\" hash=\"" + Files.Md5(@"cprofiles\keep.xml") + "\"/>" +
                                         "<Profile filename=\"changed.xml\" hash=\"other\"/><Profile filename=\"new.xml\" hash=\"h\"/></Profiles>");
 
-                Assert.Equal(new[] { "changed.xml", "new.xml" }, manager.GetNewProfiles("list.xml"));
+                // The hash is taken while another reader has the profile file open.
+                using (new FileStream(@"cprofiles\keep.xml", FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.Equal(new[] { "changed.xml", "new.xml" }, manager.GetNewProfiles("list.xml"));
                 Assert.Equal(new[] { "keep.xml", "changed.xml" }, manager.GetProfileCollection().Select(p => p.GetFilename()));
                 Assert.False(File.Exists(@"cprofiles\gone.xml"));
+                client.Stop();
+
+                // A listed name that leads out of the profiles folder is not asked for.
+                int port = Files.FreePort();
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                client = Parts.StartClient(port);
+                using (var server = new RawClient(listener.AcceptTcpClient()))
+                {
+                    Assert.Equal("LanraZo", server.Read());
+                    Assert.Equal("0", server.Read());
+                    server.Send("1");
+                    Assert.Equal("GiveMeUpdatePlease", server.Read());
+                    server.SendFile(@"tmp\1ClientTemp.xml", Encoding.Default.GetBytes("<Profiles><Profile filename=\"../../up.xml\" hash=\"h\"/></Profiles>"));
+                    Assert.Equal("Profiles list received.", server.Read());
+                    Assert.Equal("Enough.", server.Read());
+                }
+                listener.Stop();
                 client.Stop();
             }
         }
@@ -175,10 +198,12 @@ namespace Tests
                 });
                 File.WriteAllText("main.scn", "<Scenario><Profile filename=\"main.xml\"/>" +
                                         "<SFile filename=\"a\" hash=\"h\" size=\"1\" clientPath=\"out\\sub1\\a.txt\"/>" +
-                                        "<SFile filename=\"b\" hash=\"h\" size=\"1\" clientPath=\"out\\sub2\\b.txt\"/></Scenario>");
+                                        "<SFile filename=\"b\" hash=\"h\" size=\"1\" clientPath=\"out\\sub2\\b.txt\"/>" +
+                                        "<SFile filename=\"c\" hash=\"h\" size=\"1\" clientPath=\"out\\sub20\\c.txt\"/></Scenario>");
                 var script = new FileScript(client.GetUpdateProcess());
                 script.Load("main.scn");
-                Assert.Equal(new[] { @"out\sub1\a.txt" }, script.GetFileCollection().Select(f => f.Filename));
+                // sub20 is no folder of the list, though its name begins as sub2's does.
+                Assert.Equal(new[] { @"out\sub1\a.txt", @"out\sub20\c.txt" }, script.GetFileCollection().Select(f => f.Filename));
                 client.Stop();
             }
         }
@@ -229,6 +254,17 @@ namespace Tests
                     "Updater|Update done.",
                     "Updater|Please unlock files for update.|I think they are not locked."
                 }, heard);
+            }
+
+            // A reply that comes through the pipe in pieces is read whole.
+            using (var writer = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var reader = new AnonymousPipeClientStream(PipeDirection.In, writer.ClientSafePipeHandle))
+            {
+                var text = new UnicodeEncoding().GetBytes("Done.");
+                writer.Write(new byte[] { 0, (byte)text.Length }, 0, 2);
+                writer.Write(text, 0, 4);
+                new Thread(() => { Thread.Sleep(200); writer.Write(text, 4, text.Length - 4); }).Start();
+                Assert.Equal("Done.", new StreamString(reader).ReadString());
             }
         }
 

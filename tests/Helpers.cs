@@ -172,7 +172,15 @@ namespace Tests
 
         public RawClient(int port)
         {
-            _tcp = new TcpClient("127.0.0.1", port);
+            _tcp = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 30000 };
+        }
+
+        /// <summary>
+        /// The server's end of a connection that a client engine opened.
+        /// </summary>
+        public RawClient(TcpClient accepted)
+        {
+            _tcp = accepted;
         }
 
         public void Send(string text)

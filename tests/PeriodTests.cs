@@ -67,6 +67,7 @@ namespace Tests
             Assert.Equal(Date, Server("1" + Date, Date.AddDays(-1)));
             Assert.Equal(DateTime.MaxValue, Server("1" + Date, Date.AddDays(5)));
             Assert.Equal(new DateTime(2025, 3, 12, 8, 30, 0), Server("42.08:30:00", Date));
+            Assert.Equal(new DateTime(2025, 3, 11, 8, 30, 0), Server("408:30:00", Date));
             Assert.Equal(DateTime.MaxValue, Server("0", Date));
             // Wednesday only: before the slot that day, then after it into the next week.
             Assert.Equal(Wednesday.AddHours(10.5), Server("3001000010:30", Wednesday.AddHours(9)));
@@ -83,6 +84,7 @@ namespace Tests
             Assert.Equal(Date, Client("1" + Date, Date.AddDays(-1)));
             Assert.Equal(DateTime.MaxValue, Client("1" + Date, Date.AddDays(1)));
             Assert.Equal(new DateTime(2025, 3, 12, 8, 30, 0), Client("42.08:30:00", Date));
+            Assert.Equal(new DateTime(2025, 3, 11, 8, 30, 0), Client("408:30:00", Date));
             Assert.Equal(DateTime.MaxValue, Client("0", Date));
             Assert.Equal(Wednesday.AddHours(10.5), Client("3001000010:30", Wednesday.AddHours(9)));
             Assert.Equal(Wednesday.AddDays(2).AddHours(10.5), Client("3000010010:30", Wednesday.AddHours(11)));

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using ModuleUpdate.Profile;
 using Xunit;
@@ -41,6 +44,27 @@ namespace Tests
                     client.Stop();
                     Assert.Equal(2u, client.GetClient().Id);
                     Assert.Equal(new[] { "1", "2" }, ServerClientIds());
+
+                    // The network part takes clients again when started after a stop.
+                    server.Stop();
+                    var net = new ModuleUpdate.Net.NetServer(server);
+                    net.Start();
+                    net.Stop();
+                    Thread.Sleep(300);
+                    net.Start();
+                    try
+                    {
+                        using (var raw = new RawClient(port))
+                        {
+                            raw.Send("LanraZo");
+                            raw.Send("0");
+                            Assert.Equal("3", raw.Read());
+                        }
+                    }
+                    finally
+                    {
+                        net.Stop();
+                    }
                 }
                 finally
                 {
@@ -161,7 +185,7 @@ namespace Tests
                 raw.Read();
                 raw.Send("PushNewFiles");
                 Assert.Equal("givemescript", raw.Read());
-                raw.SendFile("push.scn", Encoding.Default.GetBytes(scenario));
+                raw.SendFile("main.xml.scn", Encoding.Default.GetBytes(scenario));
                 for (var name = raw.Read(); name != "ThankYouToo!"; name = raw.Read())
                 {
                     asked.Add(name);
@@ -186,6 +210,9 @@ namespace Tests
                 {
                     Assert.Empty(Push(port, "locked.xml"));
                     Assert.Equal("first", File.ReadAllText(@"C:\data\src\a.txt"));
+                    // The client's script, named as main's scenario, does not land among the profiles.
+                    Assert.False(File.Exists(@"sprofiles\main.xml.scn"));
+                    Assert.Empty(Push(port, "unknown.xml"));
 
                     Assert.Equal(new[] { @"out\a.txt" }, Push(port, "main.xml"));
                     Files.Wait(() => File.Exists(@"sprofiles\main.xml.scn"));
@@ -269,6 +296,43 @@ namespace Tests
                     server.Stop();
                 }
             }
+        }
+
+        private sealed class ServerWire : ModuleUpdate.Net.NetCore
+        {
+            public string Read(TcpClient tcp) { return NetRead(tcp); }
+            public void Wait(TcpClient tcp, int seconds) { NetWaitData(tcp, seconds); }
+        }
+
+        private sealed class ClientWire : ModuleClient.Net.NetCore
+        {
+            public string Read(TcpClient tcp) { return NetRead(tcp); }
+            public void Wait(TcpClient tcp, int seconds) { NetWaitData(tcp, seconds); }
+        }
+
+        [Fact]
+        public void Both_ends_read_a_message_that_comes_in_pieces_and_wait_the_given_seconds()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var near = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            using (var far = listener.AcceptTcpClient())
+            {
+                foreach (var read in new Func<TcpClient, string>[] { new ServerWire().Read, new ClientWire().Read })
+                {
+                    far.Client.Send(Encoding.Default.GetBytes("Lanra"));
+                    new Thread(() => { Thread.Sleep(20); far.Client.Send(Encoding.Default.GetBytes("Zo")); }).Start();
+                    Assert.Equal("LanraZo", read(near));
+                    far.Client.Receive(new byte[1]);
+                }
+                foreach (var wait in new Action<TcpClient, int>[] { new ServerWire().Wait, new ClientWire().Wait })
+                {
+                    var started = DateTime.Now;
+                    Assert.ThrowsAny<Exception>(() => wait(near, 1));
+                    Assert.InRange((DateTime.Now - started).TotalSeconds, 0.9, 5);
+                }
+            }
+            listener.Stop();
         }
     }
 }

@@ -139,11 +139,11 @@ namespace ModuleClient.Core
         /// <returns>Возвращает md5 хеш</returns>
         public string CalculateMd5(string filename)
         {
-            Stream file;
+            Stream file = null;
             string result;
             try
             {
-                file = new FileStream(filename, FileMode.Open);
+                file = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 byte[] block;
                 MD5 md5 = MD5.Create();
@@ -176,6 +176,7 @@ namespace ModuleClient.Core
             {
                 Log.WriteLog("Ошибка подсчета md5 хеша: " + e.Message, 0);
                 result = "";
+                if (file != null) file.Close();
             }
             return result;
         }

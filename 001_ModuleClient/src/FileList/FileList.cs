@@ -60,16 +60,17 @@ namespace ModuleClient.FileList
         }
 
         /// <summary>
-        /// Returns the first stored folder whose path is contained anywhere in the given path.
-        /// Stored paths are already lowercase, so only the argument needs lowering. With nested
-        /// folders stored, the first in list order wins, not the deepest.
+        /// Returns the first stored folder that is the given path or one of its parent folders;
+        /// a sibling whose name only begins the same does not count. Stored paths are already
+        /// lowercase, so only the argument needs lowering. With nested folders stored, the first
+        /// in list order wins, not the deepest.
         /// </summary>
         public LDir GetDirInner(string path)
         {
-            path = path.ToLower();
+            path = path.ToLower() + "\\";
             foreach (var lDir in _dirCollection)
             {
-                if(path.IndexOf(lDir.Path)!=-1)
+                if(path.IndexOf(lDir.Path + "\\")!=-1)
                 {
                     return lDir;
                 }

@@ -78,6 +78,7 @@ namespace ModuleClient.Net
 
             if (_threadUpdateLoop.ThreadState == ThreadState.Stopped)
                 _threadUpdateLoop = new Thread(UpdateLoopHandler) {IsBackground = true};
+            _loop = true;
             _threadUpdateLoop.Start(timeToSleepInMinutes);
         }
 
@@ -120,7 +121,6 @@ namespace ModuleClient.Net
              //Подключаемся к серверу.
              UpdateWithoutThread();
 
-             _loop = true;
              while (_loop)
              {
                  try
@@ -247,6 +247,12 @@ namespace ModuleClient.Net
                     //Для каждого нового профиля.
                     foreach (string t in newProfiles)
                     {
+                        //Профиль сохраняется только внутри каталога профилей.
+                        if (!IsInsideDir(_system.GetConfig().ProfilesPath, _system.GetConfig().ProfilesPath + "\\" + t))
+                        {
+                            WriteLog("Недопустимое имя профиля: " + t, 2);
+                            continue;
+                        }
                         //Отвечаем серверу: я хочу новый профиль.
                         NetWrite(_client, t);
 
@@ -284,6 +290,7 @@ namespace ModuleClient.Net
             catch (Exception e) // Если клиент отвалился - ничего страшного, мы просто пропускаем итерацию.
             {
                 WriteLog("Ошибка обновления: " + e.Message, 2);
+                if (_client != null) _client.Close();
                 _profileCollection.Clear(); // Если профили были, а обновитья не смогли - очищаем. 
             }
         }
@@ -363,6 +370,7 @@ namespace ModuleClient.Net
         /// <returns>Возвращает имя полученного файла</returns>
         private string GetFile(string fileName, bool fileProfiles = false)
 		{
+			FileStream sr = null;
 			try
 			{
 				NetWaitData(_client, 120);
@@ -403,7 +411,6 @@ namespace ModuleClient.Net
 				FileStream file0 = new FileStream(fileName, FileMode.Create, FileAccess.Write);
 				file0.Close();
                 
-				FileStream sr;
 				//Если файл не пустой - заполняем его, иначе - ничего не делаем.
 				if (sizeFile != 0)
 				{
@@ -428,6 +435,7 @@ namespace ModuleClient.Net
 			catch (Exception exc)
 			{
 				WriteLog("Ошибка принятия файла: " + exc.Message, 2);
+				if (sr != null) sr.Close();
 			}
 			return null;
 		}

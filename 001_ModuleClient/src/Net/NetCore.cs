@@ -32,12 +32,13 @@ namespace ModuleClient.Net
         protected void NetWaitData(TcpClient client, int timeInSeconds)
         {
             int sleepTime = 10;
+            DateTime start = DateTime.Now;
             while(client.Available == 0)
             {
                 byte[] buffer = new byte[1];
                 client.Client.Send(buffer, 0, SocketFlags.None);
 
-                if (client.Connected == false || sleepTime * 100 > timeInSeconds * 1000)
+                if (client.Connected == false || (DateTime.Now - start).TotalSeconds > timeInSeconds)
                 {
                     WriteLog("Время ожидания данных истекло.", 1);
                     throw new Exception();
@@ -95,8 +96,8 @@ namespace ModuleClient.Net
                 
                 StringBuilder sb = new StringBuilder();
 
-                //Если данные есть, то читаем их.
-                while (client.Available > 0)
+                //Если данные есть, то читаем их. Длинное сообщение приходит частями: ждем продолжения до 50 мс.
+                while (client.Available > 0 || (client.Client.Poll(50000, SelectMode.SelectRead) && client.Available > 0))
                 {
                     //Ждем данные 30 сек, иначе таймаут.
                     NetWaitData(client, 30);

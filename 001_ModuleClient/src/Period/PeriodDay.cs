@@ -49,7 +49,7 @@ namespace ModuleClient.Period
                 return result2;
             }
 
-            TimeSpan timeSync = new TimeSpan(lastDate.Day + 1, _span.Hours, _span.Minutes, _span.Seconds);
+            TimeSpan timeSync = new TimeSpan(lastDate.Day, _span.Hours, _span.Minutes, _span.Seconds);
             DateTime result = new DateTime(lastDate.Year, lastDate.Month, 1) + timeSync;
             return result;
         }

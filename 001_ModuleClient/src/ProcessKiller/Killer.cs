@@ -29,11 +29,12 @@ namespace ModuleClient.ProcessKiller
 
         public void UnlockUTS()
         {
+            NamedPipeClientStream pipeClient = null;
             try
             {
                 // This is a one-way message with a fixed 4-byte code and no reply. Connect waits
                 // up to 10 seconds, and failures are only traced.
-                NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "ShellPipe", PipeDirection.Out, PipeOptions.Asynchronous);
+                pipeClient = new NamedPipeClientStream(".", "ShellPipe", PipeDirection.Out, PipeOptions.Asynchronous);
                 pipeClient.Connect(10000);
                 // BitConverter uses machine byte order, so the receiving side must read it the
                 // same way.
@@ -46,14 +47,16 @@ namespace ModuleClient.ProcessKiller
             catch (Exception e)
             {
                 Trace.TraceError("[UpdateProcess]: Unable to connect to named pipe. {0}", e.Message);
+                if (pipeClient != null) pipeClient.Dispose();
             }
         }
 
         public void DeUnlockUTS()
         {
+            NamedPipeClientStream pipeClient = null;
             try
             {
-                NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "ShellPipe", PipeDirection.Out, PipeOptions.Asynchronous);
+                pipeClient = new NamedPipeClientStream(".", "ShellPipe", PipeDirection.Out, PipeOptions.Asynchronous);
                 pipeClient.Connect(10000);
                 // This code is one above the code in UnlockUTS. Fixed sends it after copying to
                 // undo that earlier request.
@@ -66,6 +69,7 @@ namespace ModuleClient.ProcessKiller
             catch (Exception e)
             {
                 Trace.TraceError("[UpdateProcess]: Unable to connect to named pipe. {0}", e.Message);
+                if (pipeClient != null) pipeClient.Dispose();
             }
         }
 
@@ -136,7 +140,7 @@ namespace ModuleClient.ProcessKiller
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 Log.WriteLog("Файл заблокирован: " + filename, 2);
                 locked = true;
@@ -166,7 +170,7 @@ namespace ModuleClient.ProcessKiller
             }
             catch (Exception)
             {
-                // ignored
+                pipeClient.Close();
             }
         }
     }

@@ -102,8 +102,9 @@ namespace ModuleClient.Profile
             {
                 _fileList.Save("files.flist");
             }
-            catch
+            catch (Exception e)
             {
+                Log.WriteLog("Список файлов не сохранён: " + e.Message, 2);
             }
         }
 
@@ -244,6 +245,8 @@ namespace ModuleClient.Profile
         {
             var profile = GetProfile(index);
             if (profile != null) _profileCollection.Remove(profile);
+            var i = 0;
+            foreach (var prof in _profileCollection) prof.Id = i++;
         }
 
         public Profile CreateProfile(string filename)
@@ -351,6 +354,7 @@ namespace ModuleClient.Profile
             {
                 profile = new Profile(_system, filename);
                 profile.Load();
+                profile.Id = _profileCollection.Count;
                 _profileCollection.Add(profile);
                 Save();
             }

@@ -90,9 +90,10 @@ namespace ModuleClient.Profile
         {
             if (!System.IO.File.Exists(filename)) return "";
 
+            Stream fs = null;
             try
             {
-                Stream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var buf = new byte[] { };
                 var md5 = MD5.Create();
                 var data = new byte[65536];
@@ -114,6 +115,7 @@ namespace ModuleClient.Profile
             catch (Exception ex)
             {
                 Core.Log.WriteLog("Ошибка подсчета md5 хеша: " + ex.Message, 0);
+                if (fs != null) fs.Close();
                 return "";
             }
         }

@@ -24,7 +24,10 @@ namespace ModuleClient.Profile
             int len = _ioStream.ReadByte() * 256;
             len += _ioStream.ReadByte();
             var inBuffer = new byte[len];
-            _ioStream.Read(inBuffer, 0, len);
+            //Поток может отдать строку частями: читаем, пока не получим всю.
+            int read = 0, count;
+            while (read < len && (count = _ioStream.Read(inBuffer, read, len - read)) > 0)
+                read += count;
 
             return _streamEncoding.GetString(inBuffer);
         }
@@ -47,7 +50,7 @@ namespace ModuleClient.Profile
             _ioStream.Write(outBuffer, 0, len);
             _ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 }

@@ -194,11 +194,12 @@ namespace ModuleClient.Profile
             int i = 0;
             try
             {
-                // If TmpToMain throws, i stays 0, so the count message below is not logged.
                 i = _copyScript.TmpToMain();
             }
             catch (Exception)
             {
+                // If TmpToMain throws, none of the files is counted as copied.
+                i = _copyScript.GetFileCollection().Count;
                 Log.WriteLog("Не удалось скопировать файл. Убедителсь что файла не заблокированы другой программой: " + i, (int)Log.MessageType.Mandatory);
             }
             _system.GetKiller().DeUnlockUTS();
@@ -208,8 +209,9 @@ namespace ModuleClient.Profile
             var fullname = string.Format("{0}\\{1}", _system.GetConfig().TempDir, GetName());
             try
             {
-                // The temp data is removed even when some files were not copied.
-                Directory.Delete(fullname, true);
+                // The temp data is kept when some files were not copied, so the next update
+                // copies them without downloading them again.
+                if (i == 0) Directory.Delete(fullname, true);
             }
             catch (Exception e)
             {

@@ -203,6 +203,7 @@ namespace ModuleUpdate.Client
 
         public uint GetNewId()
         {
+            while (GetClient(_clientCounter) != null) _clientCounter++; //номера, уже занятые клиентами, пропускаем
             if (int.MaxValue == _clientCounter) //если достигнуто максимальное количество, то начинаем нумерацию сначала
             {
                 _clientCounter = 1;

@@ -23,16 +23,17 @@ namespace ModuleUpdate.Net
         #region NetFunctions
         protected void NetWaitData(TcpClient client, int timeInSeconds)
         {
-            // The sleep begins at 10 ms and grows by 1 ms on each pass, and the timeout is judged
-            // by counter*100, not by the time actually slept.
+            // The sleep begins at 10 ms and grows by 1 ms on each pass; the timeout is judged by
+            // the time passed since the wait began.
             int counter = 10;
+            DateTime start = DateTime.Now;
             while(client.Available == 0)
             {
                 var bytes = new byte[1];
                 // A zero-byte send is used to probe the link, so that a dropped connection shows
                 // in Connected.
                 client.Client.Send(bytes, 0, SocketFlags.None);
-                if (!client.Connected || counter*100 > timeInSeconds*1000)
+                if (!client.Connected || (DateTime.Now - start).TotalSeconds > timeInSeconds)
                 {
                     WriteLog("Время ожидания данных истекло.", 1);
                     throw new Exception();
@@ -74,9 +75,9 @@ namespace ModuleUpdate.Net
 
                 var g = new byte[1024];
                 var data = new StringBuilder();
-                // Reads until no bytes are left; NetWaitData on each pass throws if it has to
-                // wait, so a message has to arrive whole before the loop ends.
-                while(client.Available > 0)
+                // Reads until no bytes are left and none follow within 50 ms, so a long message
+                // that arrives in pieces is read whole.
+                while(client.Available > 0 || (client.Client.Poll(50000, SelectMode.SelectRead) && client.Available > 0))
                 {
                     NetWaitData(client, 120);
                     var leg = client.Client.Receive(g);

@@ -113,12 +113,14 @@ namespace ModuleUpdate.Net
                 else if (strCommand == "PushNewFiles")
                 {
                     NetWrite(_netClient, "givemescript");
-                    string scenarioName = GetFile(_system.GetConfig().ProfilesPath);
+                    // сценарий клиента принимаем в его временную папку, чтобы он не заменил сценарии профилей
+                    string clientTemp = "tmp\\" + _systemClient.Id;
+                    string scenarioName = GetFile(clientTemp);
                     var profileScenario = new FileScript();
-                    profileScenario.Load(_system.GetConfig().ProfilesPath + "/" + scenarioName); //загружаем сценарий клиента сформированный им самим
+                    profileScenario.Load(clientTemp + "/" + scenarioName); //загружаем сценарий клиента сформированный им самим
                     ManagerProfile managerProfile = _system.GetManagerProfile();
                     Profile.Profile profile = managerProfile.GetProfile(profileScenario.ProFilename);
-                    if (!profile.ReadOnly) // если профиль доступен для записи
+                    if (profile != null && !profile.ReadOnly) // если профиль известен и доступен для записи
                     {
                         var fifeScenariosOld = new FileScript(profile); //получаем название сценария клиента из которого забираем файлы клиента
                         fifeScenariosOld.ReGenerate();
@@ -202,6 +204,7 @@ namespace ModuleUpdate.Net
 
         private void SendFile(TcpClient client, string filesPath, string filename)
         {
+            FileStream fileStream = null;
             try
             {
                 string sFile = ResolvePath(filesPath, filename);
@@ -209,7 +212,7 @@ namespace ModuleUpdate.Net
 
                 if (File.Exists(sFile))
                 {
-                    var fileStream = new FileStream(sFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    fileStream = new FileStream(sFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                     var mes = new 
                         {
                             filename,
@@ -241,11 +244,13 @@ namespace ModuleUpdate.Net
             catch (Exception e)
             {
                 WriteLog("[" + _systemClient.Id + "]: Ошибка отправки файла " + filename + " клиенту: " + e.Message, 2);
+                if (fileStream != null) fileStream.Close();
                 throw;
             }
         }
         private string GetFile(string fileName)
         {
+            FileStream fs = null;
             try
             {
                 NetWaitData(_netClient,120);
@@ -274,7 +279,7 @@ namespace ModuleUpdate.Net
                 Directory.Delete(fileName + "_t"); //удаляем временную
 
                 //обнуляем файл
-                var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write);
+                fs = new FileStream(fileName, FileMode.Create, FileAccess.Write);
                 fs.Close();
                 //работаем с файлом.
                 if (lenght != 0)
@@ -294,13 +299,14 @@ namespace ModuleUpdate.Net
             catch (Exception e)
             {
                 WriteLog("Ошибка принятия файла: " + e.Message, 2);
+                if (fs != null) fs.Close();
+                throw;
             }
-            return null;
         }
 
         private static string ResolvePath(string filesPath, string filename)
         {
-            if (filename.IndexOf(":") == -1 && filename.Length > 0 && filename[0] != '\\' && filename[1] != '\\')
+            if (filename.IndexOf(":") == -1 && filename.Length > 0 && filename[0] != '\\' && (filename.Length < 2 || filename[1] != '\\'))
                 return filesPath + filename;
             return filename;
         }

@@ -10,7 +10,7 @@ namespace ModuleUpdate.Net
     public class NetServer : NetCore
     {
         private readonly Core.System _system;
-        private readonly Thread _thread;
+        private Thread _thread;
         private TcpListener _listener;
         private TcpClient _netClient;
 
@@ -19,10 +19,6 @@ namespace ModuleUpdate.Net
         public NetServer(Core.System system)
         {
             _system = system;
-            _thread = new Thread(WorkWithClientsThread)
-                          {
-                              IsBackground = true
-                          };
         }
 
         public void Start()
@@ -36,6 +32,11 @@ namespace ModuleUpdate.Net
                     _listener = new TcpListener(IPAddress.Parse(sAddress), sPort);
                     _listener.Start();
                     _started = true;
+                    // поток приема клиентов создается при каждом запуске, чтобы сервер можно было запустить снова после остановки
+                    _thread = new Thread(WorkWithClientsThread)
+                                  {
+                                      IsBackground = true
+                                  };
                     _thread.Start();
                     WriteLog("Сервер синхронизации файлов запущен. Адрес сервера: " + sAddress + ":" + sPort + ".", 0);
                 }

@@ -48,7 +48,7 @@ namespace ModuleUpdate.Period
             {
                 // A span with zero days acts as one day at the given time, so a one-day interval
                 // is used instead of a zero one.
-                var day = new TimeSpan(lastDate.Day + 1, _span.Hours, _span.Minutes, _span.Seconds);
+                var day = new TimeSpan(lastDate.Day, _span.Hours, _span.Minutes, _span.Seconds);
                 result = new DateTime(lastDate.Year, lastDate.Month, 1) + day;
             }
 

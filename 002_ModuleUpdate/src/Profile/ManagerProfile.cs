@@ -107,6 +107,7 @@ namespace ModuleUpdate.Profile
 					// profiles; a change in the middle of the check throws here and that pass is
 					// skipped.
 					Log.WriteLog("Ошибка цикла обновление профиля. " + e.Message, Log.LogWarning);
+					readyProfiles.Clear();
 				}
 			}
 			while (!_fStop);
@@ -122,8 +123,9 @@ namespace ModuleUpdate.Profile
 		{
 			// Задача процесса.
 			_thread = new Thread(Loop);
-			// Each call makes a new thread and never clears the stop flag, so calling Start again
-			// after Stop runs one pass and then exits.
+			// Each call makes a new thread and clears the stop flag, so Start after Stop resumes
+			// the updates.
+			_fStop = false;
 			_thread.Start();
 
 			return true;
@@ -352,8 +354,7 @@ namespace ModuleUpdate.Profile
 
 			try
 			{
-				// Profiles already in the list are kept; a second Load adds the file's profiles
-				// again alongside them.
+				// The list is replaced by the file's profiles only once the file has loaded.
 				xmlDoc.Load(filename);
 			}
 			catch
@@ -361,6 +362,7 @@ namespace ModuleUpdate.Profile
 				Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, Log.LogError);
 				throw;
 			}
+			_profileCollection.Clear();
 
 			if (xmlDoc.DocumentElement != null)
 			{
@@ -583,13 +585,15 @@ namespace ModuleUpdate.Profile
 		/// </param>
 		public void DelProfile(int index)
 		{
-			// Unlike the other overload, this only removes it from the list: no files are deleted,
-			// Ids are not renumbered and nothing is saved.
+			// Unlike the other overload, this only removes it from the list and renumbers the Ids:
+			// no files are deleted and nothing is saved.
 			Profile profile = GetProfile(index);
 			if (profile != null)
 			{
 				_profileCollection.Remove(profile);
 			}
+			int i = 0;
+			foreach (Profile prof in _profileCollection) prof.Id = i++;
 		}
 
 		/// <summary>

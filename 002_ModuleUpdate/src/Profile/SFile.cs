@@ -46,12 +46,13 @@ namespace ModuleUpdate.Profile
         protected string GetMd5Hash(string filename)
         {
             if (!File.Exists(filename)) return "";
+            Stream inputStream = null;
             try
             {
                 var arrTmp = new byte[0];
                             MD5 md5 = MD5.Create();
                 var buffer = new byte[65536];
-                Stream inputStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+                inputStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
                 int count;
                 while ((count = inputStream.Read(buffer, 0, 65536)) > 0)
                 {
@@ -66,6 +67,7 @@ namespace ModuleUpdate.Profile
             catch (Exception e)
             {
                 Log.WriteLog("Ошибка подсчета md5 хеша: " + e.Message, 1);
+                if (inputStream != null) inputStream.Close();
                 return "";
             }
         }

@@ -121,8 +121,8 @@ namespace UpdateClient
             if (getmroot.DialogResult != null && getmroot.DialogResult.Value)
             {
                 _fileConfig.MainDir = getmroot.RootAdr.Text;
-                // Returns Changed rather than true, so when the dialog is confirmed without edits
-                // the config is not saved and the system does not start.
+                // The text starts empty and OK refuses an empty text, so a confirmed dialog always
+                // has Changed set by typing or by the folder picker.
                 return getmroot.Changed;
             }
             MessageBox.Show("Не указан корневой каталог! Приложение будет закрыто.", "Ошибка", MessageBoxButton.OK);
@@ -233,6 +233,7 @@ namespace UpdateClient
             {
                 // Disposing the handle closes it without calling ReleaseMutex.
                 _appMutex.Dispose();
+                _notifyIcon.Dispose();
             }
         }
 

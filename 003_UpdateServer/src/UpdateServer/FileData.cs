@@ -5,7 +5,7 @@ namespace UpdateServer
     /// <summary>
     /// A row for the file list; Active raises PropertyChanged so a bound checkbox can update.
     /// </summary>
-    class FileData
+    class FileData : INotifyPropertyChanged
     {
         public int Id { get; set; }
         public string Path { get; set; }

@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace UpdateServer
 {
-    class ProfileData
+    class ProfileData : INotifyPropertyChanged
     {
         // Правило для отображения в таблице профилей.
         public int N { get; set; }

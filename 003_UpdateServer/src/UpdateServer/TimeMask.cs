@@ -73,11 +73,11 @@ namespace UpdateServer
                         {
                             case 0: //часы первый символ
                                 // Reads the current second hour digit: "2" is refused while it is
-                                // above 3, so 24–29 cannot appear. Text must already hold at least
-                                // two characters.
+                                // a digit above 3, so 24–29 cannot appear; the prompt character is
+                                // no digit. Text must already hold at least two characters.
                                 int secondsymb = Text[1] - '0';
                                 if(new_incoming_num>2) _newTextIsOk = false;
-                                if (new_incoming_num == 2 && secondsymb > 3)
+                                if (new_incoming_num == 2 && secondsymb > 3 && secondsymb <= 9)
                                     _newTextIsOk = false;
                                 break;
                             case 1: //часы второй символ

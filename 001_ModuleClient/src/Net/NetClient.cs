@@ -42,10 +42,11 @@ namespace ModuleClient.Net
         public void UpdateNow(List<Profile.Profile> profileCollection)
         {
             //Добавляем переданные профили в очередь.
-            foreach (Profile.Profile t in profileCollection)
-            {
-                _profileCollection.Add(t);
-            }
+            lock (_profileCollection)
+                foreach (Profile.Profile t in profileCollection)
+                {
+                    _profileCollection.Add(t);
+                }
             //Назначить время проверки как текущее.
             _nextUpdate = DateTime.Now; 
         }
@@ -203,12 +204,15 @@ namespace ModuleClient.Net
                 {
                     //Сообщаем, что есть запрос.
                     NetWrite(_client, "UpdateNowPlease");
-                    foreach (Profile.Profile t in _profileCollection)
+                    //Снимок очереди: профили, добавленные во время отправки, остаются в ней.
+                    Profile.Profile[] queued;
+                    lock (_profileCollection) queued = _profileCollection.ToArray();
+                    foreach (Profile.Profile t in queued)
                     {
                         NetWrite(_client, t.GetFilename());
                     }
 
-                    _profileCollection.Clear();
+                    lock (_profileCollection) _profileCollection.RemoveRange(0, queued.Length);
                     NetWrite(_client, "EndList");
 
                     NetRead(_client);
@@ -291,7 +295,7 @@ namespace ModuleClient.Net
             {
                 WriteLog("Ошибка обновления: " + e.Message, 2);
                 if (_client != null) _client.Close();
-                _profileCollection.Clear(); // Если профили были, а обновитья не смогли - очищаем. 
+                lock (_profileCollection) _profileCollection.Clear(); // Если профили были, а обновитья не смогли - очищаем. 
             }
         }
 

@@ -75,12 +75,13 @@ namespace ModuleClient.ProcessKiller
 
         public void SendEndUpdate()
         {
+            NamedPipeClientStream pipeClient = null;
             try
             {
                 // The flag is reset before connecting, so the next UnlockFiles will ask again even
                 // if this message is never delivered.
                 _sendSignal = false;
-                NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "processkiller", PipeDirection.InOut, PipeOptions.None);
+                pipeClient = new NamedPipeClientStream(".", "processkiller", PipeDirection.InOut, PipeOptions.None);
                 pipeClient.Connect(1000);
                 StreamString ss = new StreamString(pipeClient);
                 ss.WriteString("Updater");
@@ -90,6 +91,7 @@ namespace ModuleClient.ProcessKiller
             catch (Exception e)
             {
                 Log.WriteLog("Ошибка завершения разблокировки файлов: " + e.Message, 2);
+                if (pipeClient != null) pipeClient.Dispose();
             }
         }
 

@@ -22,7 +22,10 @@ namespace ModuleClient.Profile
         public string ReadString()
         {
             int len = _ioStream.ReadByte() * 256;
-            len += _ioStream.ReadByte();
+            int low = _ioStream.ReadByte();
+            //Поток закрыт до конца длины строки.
+            if (len < 0 || low < 0) throw new EndOfStreamException();
+            len += low;
             var inBuffer = new byte[len];
             //Поток может отдать строку частями: читаем, пока не получим всю.
             int read = 0, count;

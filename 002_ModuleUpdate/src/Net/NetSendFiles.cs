@@ -158,6 +158,7 @@ namespace ModuleUpdate.Net
             catch (Exception e)
             {
                 WriteLog("[" + _systemClient.Id + "]: Ошибка обновления клиента: " + e.Message, 2);
+                NetCloseConnection(_netClient);
                 _systemClient.Connection = false; // говорим что клиент закончил текущие операции с сервером
             }
         }

@@ -104,6 +104,7 @@ namespace ModuleUpdate.Net
                         client.LastConnect = DateTime.Now;
                         var thread = new Thread(SendFilesThread) {IsBackground = true};
                         thread.Start(new ClientAndId(_netClient, _system, client));                    
+                        _netClient = null; // соединение передано потоку клиента
                     }
                     else NetCloseConnection(_netClient);
                     Thread.Sleep(50);
@@ -111,6 +112,7 @@ namespace ModuleUpdate.Net
                 catch (Exception e)
                 {
                     WriteLog("Ошибка работы сервера: " + e.Message,2);
+                    if (_netClient != null) NetCloseConnection(_netClient);
                 }
             }
         }

@@ -84,7 +84,7 @@ namespace ModuleUpdate.Profile
                             Log.WriteLog(string.Format("Генератор сценария: Профиль: {0} : Не найден файл: {1}", _profile.GetFilename(), fileName), 1);
                             continue;
                         }
-                        var sFile = new SFile(fileName) {ClientPath = mask.OutDirectory + "\\" + m};
+                        var sFile = new SFile(fileName) {ClientPath = mask.OutDirectory != null ? mask.OutDirectory + "\\" + m : m};
                         AddFile(sFile);
                     }
                     else

@@ -93,7 +93,7 @@ namespace ModuleUpdate.Profile
 					Thread.Sleep(SleepInterval);
 
 					// Проверка готовности.
-					readyProfiles.AddRange(_profileCollection.Where(profile => profile.IsReady(DateTime.Now)));
+					lock (_profileCollection) readyProfiles.AddRange(_profileCollection.Where(profile => profile.IsReady(DateTime.Now)));
 
 					// Обновление указанных профилей.
 					UpdateProfileCollection(readyProfiles);
@@ -103,9 +103,8 @@ namespace ModuleUpdate.Profile
 				}
 				catch (Exception e)
 				{
-					// Readiness is read from the shared list while other threads may add or delete
-					// profiles; a change in the middle of the check throws here and that pass is
-					// skipped.
+					// The list is locked while readiness is read, and while profiles are added or
+					// deleted, so only a failing check or update lands here.
 					Log.WriteLog("Ошибка цикла обновление профиля. " + e.Message, Log.LogWarning);
 					readyProfiles.Clear();
 				}
@@ -504,8 +503,11 @@ namespace ModuleUpdate.Profile
 		public void AddProfile(Profile profile)
 		{
 			// The Id equals the position in the list: after three profiles the next gets Id 3.
-			profile.Id = _profileCollection.Count;
-			_profileCollection.Add(profile);
+			lock (_profileCollection)
+			{
+				profile.Id = _profileCollection.Count;
+				_profileCollection.Add(profile);
+			}
 		}
 
 		/// <summary>
@@ -521,7 +523,7 @@ namespace ModuleUpdate.Profile
 		{
 			// Removed from the list first; the file deletions below still run if the profile was
 			// not in it.
-			_profileCollection.Remove(profile);
+			lock (_profileCollection) _profileCollection.Remove(profile);
 
 			// The path joins with a backslash, so it assumes Windows paths.
 			if (File.Exists(_system.GetConfig().ProfilesPath + "\\" + profile.GetFilename()))
@@ -590,7 +592,7 @@ namespace ModuleUpdate.Profile
 			Profile profile = GetProfile(index);
 			if (profile != null)
 			{
-				_profileCollection.Remove(profile);
+				lock (_profileCollection) _profileCollection.Remove(profile);
 			}
 			int i = 0;
 			foreach (Profile prof in _profileCollection) prof.Id = i++;
@@ -650,8 +652,12 @@ namespace ModuleUpdate.Profile
 		/// <param name="profileCollection">
 		/// Коллекция профилей.
 		/// </param>
-		public void UpdateProfileCollection(List<Profile> profileCollection)
+		/// <returns>
+		/// false, если обновление какого-либо профиля не удалось.
+		/// </returns>
+		public bool UpdateProfileCollection(List<Profile> profileCollection)
 		{
+			bool result = true;
 			foreach (Profile profile in profileCollection)
 			{
 				try
@@ -662,8 +668,10 @@ namespace ModuleUpdate.Profile
 				catch
 				{
 					Log.WriteLog("Ошибка обновления профиля.", Log.LogWarning);
+					result = false;
 				}
 			}
+			return result;
 		}
 
 		/// <summary>
@@ -677,9 +685,8 @@ namespace ModuleUpdate.Profile
 		/// </returns>
 		public bool UpdateNow(List<Profile> profileCollection)
 		{
-			UpdateProfileCollection(profileCollection);
-			// Always true, even when some profile updates failed and were only logged.
-			return true;
+			// False when an update of any profile failed.
+			return UpdateProfileCollection(profileCollection);
 		}
 	}
 }

@@ -301,8 +301,9 @@ namespace UpdateClient
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Ошибка", MessageBoxButton.OK);
             }
         }
         private void ButtonFilesClick(object sender, RoutedEventArgs e)

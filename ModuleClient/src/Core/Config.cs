@@ -26,7 +26,7 @@ namespace ModuleClient.Core
         {
             if (string.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл конфига.", 2);
+                Log.WriteLog("Не правильный файл конфига.", Log.LogType.Error);
                 throw new Exception();
             }
 
@@ -38,7 +38,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, 1);
+                Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, Log.LogType.Warning);
                 throw;
             }
 
@@ -85,7 +85,7 @@ namespace ModuleClient.Core
                     }
                     catch
                     {
-                        Log.WriteLog("Xml document. Exception: " + xn.Name + ": Атрибут не найден.", 1);
+                        Log.WriteLog("Xml document. Exception: " + xn.Name + ": Атрибут не найден.", Log.LogType.Warning);
                         throw;
                     }
                 }
@@ -96,7 +96,7 @@ namespace ModuleClient.Core
         {
             if (string.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл конфига.", 2);
+                Log.WriteLog("Не правильный файл конфига.", Log.LogType.Error);
                 return;
             }
 
@@ -112,7 +112,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: TargetDir: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: TargetDir: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -126,7 +126,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Maindir: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Maindir: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -140,7 +140,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Address: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Address: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -154,7 +154,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Port: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Port: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -168,7 +168,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Profiles Path: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Profiles Path: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -182,7 +182,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Timeout Files: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Timeout Files: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -196,7 +196,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Tmp: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Tmp: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -210,7 +210,7 @@ namespace ModuleClient.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Tmp: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Tmp: Атрибут не установлен.", Log.LogType.Error);
                 throw;
             }
 
@@ -220,7 +220,7 @@ namespace ModuleClient.Core
             }
             catch (Exception ex)
             {
-                Log.WriteLog(String.Format("ml document. Exception: сохранение файла {0} не возможно. {1}", filename, ex.Message), 2);
+                Log.WriteLog(String.Format("ml document. Exception: сохранение файла {0} не возможно. {1}", filename, ex.Message), Log.LogType.Error);
                 throw;
             }
         }

@@ -29,10 +29,10 @@ namespace ModuleClient.Core
             string lvl = " Info: ";
             switch (level)
             {
-                case 1:
+                case LogType.Warning:
                     lvl = " Warning: ";
                     break;
-                case 2:
+                case LogType.Error:
                     lvl = " Error: ";
                     break;
             }

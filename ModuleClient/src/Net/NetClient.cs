@@ -149,7 +149,7 @@ namespace ModuleClient.Net
                  }
                  catch (Exception e)
                  {
-                     WriteLog("Ошибка цикла обновления: " + e.Message, 2);
+                     WriteLog("Ошибка цикла обновления: " + e.Message, Log.LogType.Error);
                  }
              }
          }
@@ -254,7 +254,7 @@ namespace ModuleClient.Net
                         //Профиль сохраняется только внутри каталога профилей.
                         if (!IsInsideDir(_system.GetConfig().ProfilesPath, _system.GetConfig().ProfilesPath + "\\" + t))
                         {
-                            WriteLog("Недопустимое имя профиля: " + t, 2);
+                            WriteLog("Недопустимое имя профиля: " + t, Log.LogType.Error);
                             continue;
                         }
                         //Отвечаем серверу: я хочу новый профиль.
@@ -293,7 +293,7 @@ namespace ModuleClient.Net
             }
             catch (Exception e) // Если клиент отвалился - ничего страшного, мы просто пропускаем итерацию.
             {
-                WriteLog("Ошибка обновления: " + e.Message, 2);
+                WriteLog("Ошибка обновления: " + e.Message, Log.LogType.Error);
                 if (_client != null) _client.Close();
                 lock (_profileCollection) _profileCollection.Clear(); // Если профили были, а обновитья не смогли - очищаем. 
             }
@@ -332,7 +332,7 @@ namespace ModuleClient.Net
                 }
                 else
                 {
-                    WriteLog("Нет файла скрипта.", 2);
+                    WriteLog("Нет файла скрипта.", Log.LogType.Error);
                 }
 
                 //Пишем сообщение, что процесс проверк и синхронизации файлов окончен.
@@ -354,14 +354,14 @@ namespace ModuleClient.Net
                         File.Delete(filename2);
                     
                     //Пишем о проблемах.
-                    WriteLog("Обновлены не все файлы. Количество поврежденных файлов " + fixn, 2);
+                    WriteLog("Обновлены не все файлы. Количество поврежденных файлов " + fixn, Log.LogType.Error);
                 }
                 
                     return filenameTest;
             }
             catch (Exception exc)
             {
-                WriteLog("Ошибка принятия файлов: " + exc.Message, 2);
+                WriteLog("Ошибка принятия файлов: " + exc.Message, Log.LogType.Error);
                 return "ThankYouToo!";
             }
 
@@ -438,7 +438,7 @@ namespace ModuleClient.Net
 				//Если получили исключение, то пишем ошибку.
 			catch (Exception exc)
 			{
-				WriteLog("Ошибка принятия файла: " + exc.Message, 2);
+				WriteLog("Ошибка принятия файла: " + exc.Message, Log.LogType.Error);
 				if (sr != null) sr.Close();
 			}
 			return null;

@@ -40,7 +40,7 @@ namespace ModuleClient.Net
 
                 if (client.Connected == false || (DateTime.Now - start).TotalSeconds > timeInSeconds)
                 {
-                    WriteLog("Время ожидания данных истекло.", 1);
+                    WriteLog("Время ожидания данных истекло.", Log.LogType.Warning);
                     throw new Exception();
                 }
                 Thread.Sleep(sleepTime); 
@@ -74,7 +74,7 @@ namespace ModuleClient.Net
             }
             catch (Exception ex)
             {
-                WriteLog("Ошибка при отправке сообщения: " + ex.Message, 2);
+                WriteLog("Ошибка при отправке сообщения: " + ex.Message, Log.LogType.Error);
                 throw;
             }
         }
@@ -116,7 +116,7 @@ namespace ModuleClient.Net
             }
             catch (Exception ex)
             {
-                WriteLog("Ошибка при принятии сообщения: " + ex.Message, 2);
+                WriteLog("Ошибка при принятии сообщения: " + ex.Message, Log.LogType.Error);
                 throw;
             }
         }
@@ -133,7 +133,7 @@ namespace ModuleClient.Net
             }
             catch (Exception)
             {
-                WriteLog("Ошибка закрытия соединения клиента " + client.Client.RemoteEndPoint + ".", 2);
+                WriteLog("Ошибка закрытия соединения клиента " + client.Client.RemoteEndPoint + ".", Log.LogType.Error);
                 //Проблемы с клиентом.
             }
         }

@@ -73,7 +73,7 @@ namespace ModuleClient.Period
             }
             catch (Exception)
             {
-                Core.Log.WriteLog("Ошибка приведения типа периода.",1);
+                Core.Log.WriteLog("Ошибка приведения типа периода.", Core.Log.LogType.Warning);
                 throw;
             }
             _period.Parse(inValue);

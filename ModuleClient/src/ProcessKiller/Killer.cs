@@ -90,7 +90,7 @@ namespace ModuleClient.ProcessKiller
             }
             catch (Exception e)
             {
-                Log.WriteLog("Ошибка завершения разблокировки файлов: " + e.Message, 2);
+                Log.WriteLog("Ошибка завершения разблокировки файлов: " + e.Message, Log.LogType.Error);
                 if (pipeClient != null) pipeClient.Dispose();
             }
         }
@@ -144,7 +144,7 @@ namespace ModuleClient.ProcessKiller
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                Log.WriteLog("Файл заблокирован: " + filename, 2);
+                Log.WriteLog("Файл заблокирован: " + filename, Log.LogType.Error);
                 locked = true;
             }
           

@@ -80,7 +80,7 @@ namespace ModuleClient.Profile
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл сценария.", 2);
+                Log.WriteLog("Не правильный файл сценария.", Log.LogType.Error);
                 return;
             }
 
@@ -100,7 +100,7 @@ namespace ModuleClient.Profile
                 }
                 catch
                 {
-                    Log.WriteLog("Xml document. Exception: SourceDir: Атрибут не установлен.", 2);
+                    Log.WriteLog("Xml document. Exception: SourceDir: Атрибут не установлен.", Log.LogType.Error);
                     throw;
                 }
             }
@@ -126,7 +126,7 @@ namespace ModuleClient.Profile
                 }
                 catch
                 {
-                    Log.WriteLog("Xml document. Exception: SFile: Атрибут не установлен.", 2);
+                    Log.WriteLog("Xml document. Exception: SFile: Атрибут не установлен.", Log.LogType.Error);
                     throw;
                 }
 
@@ -136,7 +136,7 @@ namespace ModuleClient.Profile
                 }
                 catch
                 {
-                    Log.WriteLog("Xml document. Exception: SFile: Элемент не установлен.", 2);
+                    Log.WriteLog("Xml document. Exception: SFile: Элемент не установлен.", Log.LogType.Error);
                     throw;
                 }
             }
@@ -147,7 +147,7 @@ namespace ModuleClient.Profile
             }
             catch (Exception ex)
             {
-                Log.WriteLog(String.Format("Xml document. Exception: сохранение файла {0} не возможно. {1}", filename, ex.Message), 2);
+                Log.WriteLog(String.Format("Xml document. Exception: сохранение файла {0} не возможно. {1}", filename, ex.Message), Log.LogType.Error);
                 throw;
             }
         }
@@ -156,7 +156,7 @@ namespace ModuleClient.Profile
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл сценария.", 2);
+                Log.WriteLog("Не правильный файл сценария.", Log.LogType.Error);
                 return;
             }
 
@@ -168,7 +168,7 @@ namespace ModuleClient.Profile
             }
             catch (Exception ex)
             {
-                Log.WriteLog(String.Format("Xml document. Exception. Ошибка загрузки файла: {0}. {1}", filename, ex.Message), 2);
+                Log.WriteLog(String.Format("Xml document. Exception. Ошибка загрузки файла: {0}. {1}", filename, ex.Message), Log.LogType.Error);
                 throw;
             }
 
@@ -235,7 +235,7 @@ namespace ModuleClient.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", 2);
+                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", Log.LogType.Error);
                         throw;
                     }
                 }
@@ -310,7 +310,7 @@ namespace ModuleClient.Profile
                     {
                         i++;
                         Log.WriteLog(String.Format("Не удалось переместить временный файл: {0}\\{1}\\{2}  в {3}. {4}", _system.GetConfig().TempDir, _process.GetName(),
-                                                     sFile.Id, sFile.Filename, ex.Message), 2);
+                                                     sFile.Id, sFile.Filename, ex.Message), Log.LogType.Error);
                     }
                 }
                 else
@@ -336,7 +336,7 @@ namespace ModuleClient.Profile
                     {
                         i++;
                         Log.WriteLog(String.Format("Не удалось переместить временный файл: {0}\\{1}\\{2}  в {3}\\{4}. {5}", _system.GetConfig().TempDir, _process.GetName(),
-                                                     sFile.Id, _system.GetConfig().MainDir, sFile.Filename, ex.Message), 2);
+                                                     sFile.Id, _system.GetConfig().MainDir, sFile.Filename, ex.Message), Log.LogType.Error);
                     }
                 }
             }

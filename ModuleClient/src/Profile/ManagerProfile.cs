@@ -46,7 +46,7 @@ namespace ModuleClient.Profile
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл списка профилей.", 2);
+                Log.WriteLog("Не правильный файл списка профилей.", Log.LogType.Error);
                 return;
             }
 
@@ -83,7 +83,7 @@ namespace ModuleClient.Profile
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: сохранение файла не возможно.", 2);
+                Log.WriteLog("Xml document. Exception: сохранение файла не возможно.", Log.LogType.Error);
                 throw;
             }
         }
@@ -104,7 +104,7 @@ namespace ModuleClient.Profile
             }
             catch (Exception e)
             {
-                Log.WriteLog("Список файлов не сохранён: " + e.Message, 2);
+                Log.WriteLog("Список файлов не сохранён: " + e.Message, Log.LogType.Error);
             }
         }
 
@@ -112,7 +112,7 @@ namespace ModuleClient.Profile
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл списка профилей.", 2);
+                Log.WriteLog("Не правильный файл списка профилей.", Log.LogType.Error);
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace ModuleClient.Profile
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, 2);
+                Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, Log.LogType.Error);
                 throw;
             }
             if (doc.DocumentElement != null)
@@ -158,7 +158,7 @@ namespace ModuleClient.Profile
                 }
                 catch
                 {
-                    Log.WriteLog(String.Format("Менеджер профилей: Профиль не загружен: {0}.", profile.GetFilename()), 2);
+                    Log.WriteLog(String.Format("Менеджер профилей: Профиль не загружен: {0}.", profile.GetFilename()), Log.LogType.Error);
                 }
             }
             LoadFileList();
@@ -229,7 +229,7 @@ namespace ModuleClient.Profile
                 catch (Exception ex)
                 {
                     Log.WriteLog(String.Format("Удаление профиля: Файла профиля не существует. {0}\\{1}. {2}", _system.GetConfig().FileProfiles,
-                                               profile.GetFilename(), ex.Message), 1);
+                                               profile.GetFilename(), ex.Message), Log.LogType.Warning);
                 }
             }
             var i = 0;
@@ -307,7 +307,7 @@ namespace ModuleClient.Profile
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл конфига.", 2);
+                Log.WriteLog("Не правильный файл конфига.", Log.LogType.Error);
                 throw new Exception();
             }
 
@@ -321,7 +321,7 @@ namespace ModuleClient.Profile
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, 1);
+                Log.WriteLog("Xml document. Exception. Ошибка загрузки файла: " + filename, Log.LogType.Warning);
                 throw;
             }
             if (doc.DocumentElement != null)
@@ -338,7 +338,7 @@ namespace ModuleClient.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", 2);
+                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", Log.LogType.Error);
                         throw;
                     }
                 }

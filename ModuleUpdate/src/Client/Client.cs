@@ -145,7 +145,7 @@ namespace ModuleUpdate.Client
 
             if (String.IsNullOrEmpty(fileName))
             {
-                Log.WriteLog("Не правильный файл конфига.", 2);
+                Log.WriteLog("Не правильный файл конфига.", Log.LogError);
                 throw new Exception();
             }
 
@@ -182,7 +182,7 @@ namespace ModuleUpdate.Client
                     }
                     catch (Exception)
                     {
-                        Log.WriteLog("Xml document. Exception: Profile: Атрибут не установлен.", 2);
+                        Log.WriteLog("Xml document. Exception: Profile: Атрибут не установлен.", Log.LogError);
                         throw;
                     }
 
@@ -193,7 +193,7 @@ namespace ModuleUpdate.Client
                     }
                     catch (Exception)
                     {
-                        Log.WriteLog("Xml document. Exception: Profile: Элемент не установлен.", 2);
+                        Log.WriteLog("Xml document. Exception: Profile: Элемент не установлен.", Log.LogError);
                         throw;
                     }
                 }
@@ -205,7 +205,7 @@ namespace ModuleUpdate.Client
             }
             catch (Exception ex)
             {
-                Log.WriteLog(String.Format("Xml document. Exception: сохранение файла {0} не возможно. {1}", fileName, ex.Message), 2);
+                Log.WriteLog(String.Format("Xml document. Exception: сохранение файла {0} не возможно. {1}", fileName, ex.Message), Log.LogError);
                 throw;
             }
             

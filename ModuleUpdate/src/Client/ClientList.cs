@@ -61,7 +61,7 @@ namespace ModuleUpdate.Client
         }
         public void Load(string filename)
         {
-            if (string.IsNullOrEmpty(filename)) { Log.WriteLog("Не правильный файл списка клиентов.", 2); return; }
+            if (string.IsNullOrEmpty(filename)) { Log.WriteLog("Не правильный файл списка клиентов.", Log.LogError); return; }
             var doc = new XmlDocument();
             try
             {
@@ -69,7 +69,7 @@ namespace ModuleUpdate.Client
             }
             catch (Exception e)
             {
-                Log.WriteLog(string.Format("Xml document. Exception. Ошибка загрузки файла: {0}. {1}", filename, e.Message), 2);
+                Log.WriteLog(string.Format("Xml document. Exception. Ошибка загрузки файла: {0}. {1}", filename, e.Message), Log.LogError);
                 throw;
             }
             if (doc.DocumentElement != null)
@@ -95,7 +95,7 @@ namespace ModuleUpdate.Client
                         }
                         catch
                         {
-                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", 1);
+                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", Log.LogWarning);
                             continue;
                         }
                     }
@@ -107,14 +107,14 @@ namespace ModuleUpdate.Client
                     }
                     catch
                     {
-                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут counter не найден.", 1);
+                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут counter не найден.", Log.LogWarning);
                     }
                 }
             }
         }
         public void Save(string filename)
         {
-            if (string.IsNullOrEmpty(filename)) { Log.WriteLog("Save client collection: неверное имя файла.", 2); return; }
+            if (string.IsNullOrEmpty(filename)) { Log.WriteLog("Save client collection: неверное имя файла.", Log.LogError); return; }
             var doc = new XmlDocument(); //создаем экземпляр
             doc.LoadXml("<ClientCollection></ClientCollection>");
             XmlNode element = doc.CreateElement("Config"); //создаем элемент
@@ -126,7 +126,7 @@ namespace ModuleUpdate.Client
             }
             catch
             {
-                Log.WriteLog("Save client collection:" + filename + ". Ошибка типа атрибута.", 1);
+                Log.WriteLog("Save client collection:" + filename + ". Ошибка типа атрибута.", Log.LogWarning);
             }
             try
             {
@@ -134,7 +134,7 @@ namespace ModuleUpdate.Client
             }
             catch (Exception)
             {
-                Log.WriteLog("Xml document. Exception: Save client collection:" + filename + ". Элемент не создан.", 1);
+                Log.WriteLog("Xml document. Exception: Save client collection:" + filename + ". Элемент не создан.", Log.LogWarning);
             }
 
             foreach (Client client in _clientCollection)
@@ -164,7 +164,7 @@ namespace ModuleUpdate.Client
                 }
                 catch
                 {
-                    Log.WriteLog("Save client collection:" + filename + ". Ошибка типа атрибута.", 1);
+                    Log.WriteLog("Save client collection:" + filename + ". Ошибка типа атрибута.", Log.LogWarning);
                 }
 
                 try
@@ -173,7 +173,7 @@ namespace ModuleUpdate.Client
                 }
                 catch (Exception)
                 {
-                    Log.WriteLog("Xml document. Exception: Save client collection:" + filename + ". Элемент не создан.", 1);
+                    Log.WriteLog("Xml document. Exception: Save client collection:" + filename + ". Элемент не создан.", Log.LogWarning);
                 }
 
             }
@@ -183,7 +183,7 @@ namespace ModuleUpdate.Client
             }
             catch (Exception e)
             {
-                Log.WriteLog(string.Format("Xml document. Exception: Save client collection: {0}. Cохранение файла не возможно. {1}", filename, e.Message), 2);
+                Log.WriteLog(string.Format("Xml document. Exception: Save client collection: {0}. Cохранение файла не возможно. {1}", filename, e.Message), Log.LogError);
                 throw;
             }
         }

@@ -29,7 +29,7 @@ namespace ModuleUpdate.Core
         {
             if(String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл конфига.", 2);
+                Log.WriteLog("Не правильный файл конфига.", Log.LogError);
                 return false;
             }
 
@@ -40,7 +40,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog(string.Format("Xml document. Exception. Файл конфига: {0} не найден",filename), 1);
+                Log.WriteLog(string.Format("Xml document. Exception. Файл конфига: {0} не найден",filename), Log.LogWarning);
                 throw;
             }
 
@@ -77,7 +77,7 @@ namespace ModuleUpdate.Core
                     }
                     catch
                     {
-                        Log.WriteLog("Xml document. Exception: " + node.Name +": Атрибут не найден.", 1);
+                        Log.WriteLog("Xml document. Exception: " + node.Name +": Атрибут не найден.", Log.LogWarning);
                         throw;
                     }
                 }
@@ -99,7 +99,7 @@ namespace ModuleUpdate.Core
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Не правильный файл конфига.", 2);
+                Log.WriteLog("Не правильный файл конфига.", Log.LogError);
                 throw new Exception();
             }
 
@@ -118,7 +118,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: SourceDir: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: SourceDir: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -134,7 +134,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: SourceDir: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: SourceDir: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -150,7 +150,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: FileProfile: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: FileProfile: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -166,7 +166,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: FileClients: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: FileClients: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -182,7 +182,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Address: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Address: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -198,7 +198,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Port: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Port: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -214,7 +214,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Port: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Port: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -231,7 +231,7 @@ namespace ModuleUpdate.Core
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Tmp: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Tmp: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -241,7 +241,7 @@ namespace ModuleUpdate.Core
             }
             catch (Exception ex)
             {
-                Log.WriteLog(String.Format("Xml document. Exception: сохранение файла {0} не возможно. {1}", filename, ex.Message), 2);
+                Log.WriteLog(String.Format("Xml document. Exception: сохранение файла {0} не возможно. {1}", filename, ex.Message), Log.LogError);
                 throw;
             }
         }

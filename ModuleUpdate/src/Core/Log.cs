@@ -17,10 +17,10 @@ namespace ModuleUpdate.Core
             var prefix = " Info: ";
             switch (level)
             {
-                case 1:
+                case LogWarning:
                     prefix = " Warning: ";
                     break;
-                case 2:
+                case LogError:
                     prefix = " Error: ";
                     break;
             }

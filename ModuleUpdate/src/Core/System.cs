@@ -82,7 +82,7 @@ namespace ModuleUpdate.Core
             }
             catch (Exception ex)
             {
-                Log.WriteLog(String.Format("Ошибка старта системы. {0}", ex.Message), 2);
+                Log.WriteLog(String.Format("Ошибка старта системы. {0}", ex.Message), Log.LogError);
                 throw;
             }
         }
@@ -99,7 +99,7 @@ namespace ModuleUpdate.Core
             catch (Exception ex)
             {
                 isError = true;
-                Log.WriteLog("Менеджер профилей не остановлен. " + ex, 2);
+                Log.WriteLog("Менеджер профилей не остановлен. " + ex, Log.LogError);
             }
 
             try
@@ -109,7 +109,7 @@ namespace ModuleUpdate.Core
             catch (Exception ex)
             {
                 isError = true;
-                Log.WriteLog("Сетевая система не остановлена. " + ex, 2);
+                Log.WriteLog("Сетевая система не остановлена. " + ex, Log.LogError);
             }
 
             if (isError)

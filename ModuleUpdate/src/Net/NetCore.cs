@@ -35,7 +35,7 @@ namespace ModuleUpdate.Net
                 client.Client.Send(bytes, 0, SocketFlags.None);
                 if (!client.Connected || (DateTime.Now - start).TotalSeconds > timeInSeconds)
                 {
-                    WriteLog("Время ожидания данных истекло.", 1);
+                    WriteLog("Время ожидания данных истекло.", Log.LogWarning);
                     throw new Exception();
                 }
                 Thread.Sleep(counter);
@@ -62,7 +62,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception ex)
             {
-                WriteLog("Ошибка при отправке сообщения: " + ex.Message, 2);
+                WriteLog("Ошибка при отправке сообщения: " + ex.Message, Log.LogError);
                 throw;
             }
         }
@@ -92,7 +92,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception ex)
             {
-                WriteLog("Ошибка при принятии сообщения: " + ex.Message, 2);
+                WriteLog("Ошибка при принятии сообщения: " + ex.Message, Log.LogError);
                 throw;
             }
         }
@@ -105,7 +105,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception)
             {
-                WriteLog("Ошибка закрытия соединения клиента " + client.Client.RemoteEndPoint + ".", 2);
+                WriteLog("Ошибка закрытия соединения клиента " + client.Client.RemoteEndPoint + ".", Log.LogError);
             }
         }
         #endregion

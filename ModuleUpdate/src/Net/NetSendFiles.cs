@@ -71,7 +71,7 @@ namespace ModuleUpdate.Net
                                 if (IsInside(profilesPath, requested))
                                     SendFile(_netClient, profilesPath, str);
                                 else
-                                    WriteLog("[" + _systemClient.Id + "]: Файла " + str + " нет в папке профилей.", 2);
+                                    WriteLog("[" + _systemClient.Id + "]: Файла " + str + " нет в папке профилей.", Log.LogError);
                                 NetRead(_netClient); // в ответ получаем ThankYou! что файл принят на той стороне
                             }
                         }
@@ -157,7 +157,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception e)
             {
-                WriteLog("[" + _systemClient.Id + "]: Ошибка обновления клиента: " + e.Message, 2);
+                WriteLog("[" + _systemClient.Id + "]: Ошибка обновления клиента: " + e.Message, Log.LogError);
                 NetCloseConnection(_netClient);
                 _systemClient.Connection = false; // говорим что клиент закончил текущие операции с сервером
             }
@@ -180,7 +180,7 @@ namespace ModuleUpdate.Net
                         if (IsListed(script, ResolvePath(filesPath, fileName)))
                             SendFile(client, filesPath, fileName);
                         else
-                            WriteLog("[" + _systemClient.Id + "]: Файла " + fileName + " нет в сценарии " + scriptName + ".", 2);
+                            WriteLog("[" + _systemClient.Id + "]: Файла " + fileName + " нет в сценарии " + scriptName + ".", Log.LogError);
                     }
                 } while (fileName != "ThankYou!"); // заканчиваем после завершения отдачи файлов
                 // если была ошибка при синхронизации
@@ -198,7 +198,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception e)
             {
-                WriteLog("[" + _systemClient.Id + "]: Ошибка обновления клиента: " + e.Message, 2);
+                WriteLog("[" + _systemClient.Id + "]: Ошибка обновления клиента: " + e.Message, Log.LogError);
                 throw;
             }
         }
@@ -239,12 +239,12 @@ namespace ModuleUpdate.Net
                 }
                 else
                 {
-                    WriteLog("[" + _systemClient.Id + "]: Файла " + sFile + " нет на сервере.", 2);
+                    WriteLog("[" + _systemClient.Id + "]: Файла " + sFile + " нет на сервере.", Log.LogError);
                 }
             }
             catch (Exception e)
             {
-                WriteLog("[" + _systemClient.Id + "]: Ошибка отправки файла " + filename + " клиенту: " + e.Message, 2);
+                WriteLog("[" + _systemClient.Id + "]: Ошибка отправки файла " + filename + " клиенту: " + e.Message, Log.LogError);
                 if (fileStream != null) fileStream.Close();
                 throw;
             }
@@ -299,7 +299,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception e)
             {
-                WriteLog("Ошибка принятия файла: " + e.Message, 2);
+                WriteLog("Ошибка принятия файла: " + e.Message, Log.LogError);
                 if (fs != null) fs.Close();
                 throw;
             }

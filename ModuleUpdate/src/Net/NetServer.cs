@@ -43,7 +43,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception e)
             {
-                WriteLog("Ошибка при запуске сервера: " + e.Message, 2);
+                WriteLog("Ошибка при запуске сервера: " + e.Message, Log.LogError);
             }
         }
 
@@ -60,7 +60,7 @@ namespace ModuleUpdate.Net
             }
             catch (Exception e)
             {
-                WriteLog("Ошибка при остановке сервера: " + e.Message, 2);
+                WriteLog("Ошибка при остановке сервера: " + e.Message, Log.LogError);
             }
         }
 
@@ -111,7 +111,7 @@ namespace ModuleUpdate.Net
                 }
                 catch (Exception e)
                 {
-                    WriteLog("Ошибка работы сервера: " + e.Message,2);
+                    WriteLog("Ошибка работы сервера: " + e.Message, Log.LogError);
                     if (_netClient != null) NetCloseConnection(_netClient);
                 }
             }

@@ -87,7 +87,7 @@ namespace ModuleUpdate.Period
             }
             catch (Exception)
             {
-                ModuleUpdate.Core.Log.WriteLog("Ошибка приведения типа периода.", 1);
+                ModuleUpdate.Core.Log.WriteLog("Ошибка приведения типа периода.", Log.LogWarning);
                 throw;
             }
             _period.Parse(arg);

@@ -44,7 +44,7 @@ namespace ModuleUpdate.Period
             }
             catch (Exception)
             {
-                Log.WriteLog("Неверный формат периода: " + value, 1);
+                Log.WriteLog("Неверный формат периода: " + value, Log.LogWarning);
                 throw;
             }
         }

@@ -70,7 +70,7 @@ namespace ModuleUpdate.Profile
                 }
                 if (!Directory.Exists(dirPath))
                 {
-                    Log.WriteLog("Генератор сценария: Не найден путь: " + mask.Directory, 1);
+                    Log.WriteLog("Генератор сценария: Не найден путь: " + mask.Directory, Log.LogWarning);
                     continue;
                 }
                 DirectoryInfo dir = new DirectoryInfo(dirPath);
@@ -81,7 +81,7 @@ namespace ModuleUpdate.Profile
                         string fileName = string.Format("{0}\\{1}", dir.FullName, m);
                         if (!File.Exists(fileName))
                         {
-                            Log.WriteLog(string.Format("Генератор сценария: Профиль: {0} : Не найден файл: {1}", _profile.GetFilename(), fileName), 1);
+                            Log.WriteLog(string.Format("Генератор сценария: Профиль: {0} : Не найден файл: {1}", _profile.GetFilename(), fileName), Log.LogWarning);
                             continue;
                         }
                         var sFile = new SFile(fileName) {ClientPath = mask.OutDirectory != null ? mask.OutDirectory + "\\" + m : m};
@@ -129,7 +129,7 @@ namespace ModuleUpdate.Profile
 
         public void Save(string filename)
         {
-            if (string.IsNullOrEmpty(filename)){Log.WriteLog("Не правильный файл сценария.", 2);return;}
+            if (string.IsNullOrEmpty(filename)){Log.WriteLog("Не правильный файл сценария.", Log.LogError);return;}
             var doc = new XmlDocument(); //создаем экземпляр
             doc.LoadXml("<Scenario></Scenario>");
             XmlNode element = doc.CreateElement("Profile"); //создаем элемент
@@ -143,7 +143,7 @@ namespace ModuleUpdate.Profile
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Profile: Атрибут не установлен.", 2);
+                Log.WriteLog("Xml document. Exception: Profile: Атрибут не установлен.", Log.LogError);
                 throw;
             }
 
@@ -172,7 +172,7 @@ namespace ModuleUpdate.Profile
                 }
                 catch (Exception)
                 {
-                    Log.WriteLog("Xml document. Exception: SFile: Атрибут не установлен.", 2);
+                    Log.WriteLog("Xml document. Exception: SFile: Атрибут не установлен.", Log.LogError);
                     throw;
                 }
                 try
@@ -181,7 +181,7 @@ namespace ModuleUpdate.Profile
                 }
                 catch (Exception)
                 {
-                    Log.WriteLog("Xml document. Exception: SFile: Элемент не установлен.", 2);
+                    Log.WriteLog("Xml document. Exception: SFile: Элемент не установлен.", Log.LogError);
                     throw;
                 }
             }
@@ -191,14 +191,14 @@ namespace ModuleUpdate.Profile
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: сохранение файла" + filename + "не возможно.", 2);
+                Log.WriteLog("Xml document. Exception: сохранение файла" + filename + "не возможно.", Log.LogError);
                 throw;
             }
         }
 
         public void Load(string filename)
         {
-            if (string.IsNullOrEmpty(filename)){Log.WriteLog("Не правильный файл сценария.", 2); return;}
+            if (string.IsNullOrEmpty(filename)){Log.WriteLog("Не правильный файл сценария.", Log.LogError); return;}
             var doc = new XmlDocument {XmlResolver = null};
             try
             {
@@ -206,7 +206,7 @@ namespace ModuleUpdate.Profile
             }
             catch (Exception e)
             {
-                Log.WriteLog(string.Format("Xml document. Exception. Ошибка загрузки файла: {0}. {1}", filename, e.Message), 2);
+                Log.WriteLog(string.Format("Xml document. Exception. Ошибка загрузки файла: {0}. {1}", filename, e.Message), Log.LogError);
                 throw;
             }
             _fileCollection.Clear();
@@ -241,7 +241,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", 2);
+                        Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", Log.LogError);
                         throw;
                     }
                 }

@@ -349,7 +349,7 @@ namespace ModuleUpdate.Profile
                         }
                         catch
                         {
-                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут <directory> не найден.", 1);
+                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут <directory> не найден.", Log.LogWarning);
                         }
                         try
                         {
@@ -358,7 +358,7 @@ namespace ModuleUpdate.Profile
                         }
                         catch
                         {
-                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут <outDirectory> не найден.", 1);
+                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут <outDirectory> не найден.", Log.LogWarning);
                         }
 
                         // A Block without a directory attribute is dropped. One without
@@ -382,7 +382,7 @@ namespace ModuleUpdate.Profile
                                     }
                                     catch
                                     {
-                                        Log.WriteLog("Xml document. Exception: " + childNode.Name + ": Атрибут <text> не найден.", 1);
+                                        Log.WriteLog("Xml document. Exception: " + childNode.Name + ": Атрибут <text> не найден.", Log.LogWarning);
                                     }
                                 }
                             }
@@ -405,12 +405,12 @@ namespace ModuleUpdate.Profile
                                     _clientCollection.Push(client);
                                 }
                                 else
-                                    Log.WriteLog("Load Profile: Неверный клиент. ID: " + id + " не найден.", 1);
+                                    Log.WriteLog("Load Profile: Неверный клиент. ID: " + id + " не найден.", Log.LogWarning);
                             }
                         }
                         catch
                         {
-                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут <id> не найден.", 1);
+                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут <id> не найден.", Log.LogWarning);
                         }
                     }
                     if (node.Name == "ProfileInfo")
@@ -446,7 +446,7 @@ namespace ModuleUpdate.Profile
                         }
                         catch
                         {
-                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", 1);
+                            Log.WriteLog("Xml document. Exception: " + node.Name + ": Атрибут не найден.", Log.LogWarning);
                         }
                         // A missing or unreadable notclient attribute means the profile has
                         // clients.
@@ -481,7 +481,7 @@ namespace ModuleUpdate.Profile
         {
             if (String.IsNullOrEmpty(filename))
             {
-                Log.WriteLog("Save profile: неверное имя файла.", 1);
+                Log.WriteLog("Save profile: неверное имя файла.", Log.LogWarning);
                 throw new Exception();
             }
 
@@ -526,7 +526,7 @@ namespace ModuleUpdate.Profile
             }
             catch
             {
-                Log.WriteLog("Save profile:" + _name + ". Ошибка типа атрибута.", 1);
+                Log.WriteLog("Save profile:" + _name + ". Ошибка типа атрибута.", Log.LogWarning);
                 throw;
             }
 
@@ -536,7 +536,7 @@ namespace ModuleUpdate.Profile
             }
             catch
             {
-                Log.WriteLog("Xml document. Exception: Save profile:" + _name + ". Элемент не создан.", 1);
+                Log.WriteLog("Xml document. Exception: Save profile:" + _name + ". Элемент не создан.", Log.LogWarning);
                 throw;
             }
 
@@ -557,7 +557,7 @@ namespace ModuleUpdate.Profile
                 }
                 catch
                 {
-                    Log.WriteLog("Save profile:" + _name + ". Ошибка типа атрибута.", 1);
+                    Log.WriteLog("Save profile:" + _name + ". Ошибка типа атрибута.", Log.LogWarning);
                 }
 
                 foreach (var maskS in mask.MaskCollection)
@@ -571,7 +571,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Save profile: Mask " + _name + ". Ошибка типа атрибута.", 1);
+                        Log.WriteLog("Save profile: Mask " + _name + ". Ошибка типа атрибута.", Log.LogWarning);
                     }
 
                     try
@@ -580,7 +580,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Save profile: Mask: "+_name+". Ошибка сохранения маски.", 1);
+                        Log.WriteLog("Save profile: Mask: "+_name+". Ошибка сохранения маски.", Log.LogWarning);
                     }
                 }
                     
@@ -591,7 +591,7 @@ namespace ModuleUpdate.Profile
                 }
                 catch
                 {
-                    Log.WriteLog("Save profile:" + _name + ". Ошибка сохранения блока маски.", 1);
+                    Log.WriteLog("Save profile:" + _name + ". Ошибка сохранения блока маски.", Log.LogWarning);
                 }
             }
             {
@@ -607,7 +607,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Save profile:" + _name + ". Ошибка типа атрибута.", 1);
+                        Log.WriteLog("Save profile:" + _name + ". Ошибка типа атрибута.", Log.LogWarning);
                     }
 
                     try
@@ -616,7 +616,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch
                     {
-                        Log.WriteLog("Save profile:" + _name + ". Ошибка сохранения клиента.", 1);
+                        Log.WriteLog("Save profile:" + _name + ". Ошибка сохранения клиента.", Log.LogWarning);
                     }
                 }
                 
@@ -628,7 +628,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLog(string.Format("Save profile: Не возможно создать путь: {0} : {1}", _system.GetConfig().ProfilesPath, e.Message), 2);
+                        Log.WriteLog(string.Format("Save profile: Не возможно создать путь: {0} : {1}", _system.GetConfig().ProfilesPath, e.Message), Log.LogError);
                         throw;
                     }
                 }
@@ -641,7 +641,7 @@ namespace ModuleUpdate.Profile
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLog(string.Format("Xml document. Exception: Save profile: {0} . Cохранение файла не возможно. {1}",_name,e.Message), 2);
+                        Log.WriteLog(string.Format("Xml document. Exception: Save profile: {0} . Cохранение файла не возможно. {1}",_name,e.Message), Log.LogError);
                         throw;
                     }
                 }
@@ -651,7 +651,7 @@ namespace ModuleUpdate.Profile
                 }
                 catch
                 {
-                    Log.WriteLog("Xml document. Exception: Save profile:" + _name + ". Cохранение файла не возможно.", 2);
+                    Log.WriteLog("Xml document. Exception: Save profile:" + _name + ". Cохранение файла не возможно.", Log.LogError);
                     throw;
                 }
 
@@ -754,7 +754,7 @@ namespace ModuleUpdate.Profile
             }
             catch
             {
-                Log.WriteLog("Файл статистики для "+_name+" не загружен.", 1);
+                Log.WriteLog("Файл статистики для "+_name+" не загружен.", Log.LogWarning);
             }
         }
 
@@ -767,7 +767,7 @@ namespace ModuleUpdate.Profile
             }
             catch
             {
-                Log.WriteLog("Файл статистики для " + _name + " не сохранён.", 1);
+                Log.WriteLog("Файл статистики для " + _name + " не сохранён.", Log.LogWarning);
             }
         }
     }

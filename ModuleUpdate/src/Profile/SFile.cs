@@ -66,7 +66,7 @@ namespace ModuleUpdate.Profile
             }
             catch (Exception e)
             {
-                Log.WriteLog("Ошибка подсчета md5 хеша: " + e.Message, 1);
+                Log.WriteLog("Ошибка подсчета md5 хеша: " + e.Message, Log.LogWarning);
                 if (inputStream != null) inputStream.Close();
                 return "";
             }

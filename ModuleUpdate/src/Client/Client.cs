@@ -155,7 +155,7 @@ namespace ModuleUpdate.Client
 
             // Only a client with Status 1 gets entries; any other status gets an empty <Profiles/>
             // document.
-            if (Status == 1)
+            if (Status == Status_.Sync)
             {
                 foreach (var profile in profiles)
                 {

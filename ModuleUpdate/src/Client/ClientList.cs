@@ -26,7 +26,7 @@ namespace ModuleUpdate.Client
 
         public Client CreateClient(string ip)
         {
-            var client = new Client(_system, GetNewId(), null, null, true, ip, 1);
+            var client = new Client(_system, GetNewId(), null, null, true, ip, Profile.Status_.Sync);
             Push(client);
             return client;
         }

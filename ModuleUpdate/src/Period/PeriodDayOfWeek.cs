@@ -9,7 +9,7 @@ namespace ModuleUpdate.Period
     /// </summary>
     public class PeriodDayOfWeek : IPeriod
     {
-        private const int Type = 3;
+        private const int Type = PeriodType.DayOfWeek;
 
         private readonly char[] _daysOfWeek = new char[7];
         private TimeSpan _span;

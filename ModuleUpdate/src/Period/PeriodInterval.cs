@@ -8,7 +8,7 @@ namespace ModuleUpdate.Period
     /// </summary>
     public class PeriodInterval : IPeriod
     {
-        private const int Type = 2;
+        private const int Type = PeriodType.Interval;
         private TimeSpan _span;
 
         public PeriodInterval()

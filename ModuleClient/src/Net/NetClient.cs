@@ -392,8 +392,7 @@ namespace ModuleClient.Net
 				{
 					if (fileProfiles)
 					{
-						string test = args[0];
-						FileInfo fTest = new FileInfo(test);
+						FileInfo fTest = new FileInfo(args[0]);
 						args[0] = fTest.Name;
 						fileName = _system.GetConfig().TempDir + "\\" + args[0];
 						args[0] = fileName;
@@ -423,9 +422,9 @@ namespace ModuleClient.Net
 					{   
 						NetWaitData(_client, 120);
 						//Получаем входящий трафик и сохраняем в переменную.
-						long read = _client.Client.Receive(b);
+						int read = _client.Client.Receive(b);
 						//Пишем его. Записывать лучше только сразу всю порцию. Потоково лучше не получается.
-						sr.Write(b, 0, (int) read);
+						sr.Write(b, 0, read);
 						//Записывает число считанных байт.
 						numRead += read;
 						//Пока файл не дочитают до конца - продолжаем.

@@ -45,13 +45,11 @@ namespace ModuleClient.Period
             {
                 //Увеличиваем дату на количество дней указанное в TimeSpan, при этом отбрасываем время, так как и так проведем синхру.
                 TimeSpan timeSync2 = new TimeSpan(lastDate.Day + _span.Days - 1, _span.Hours, _span.Minutes, _span.Seconds);
-                DateTime result2 = new DateTime(lastDate.Year, lastDate.Month, 1) + timeSync2;
-                return result2;
+                return new DateTime(lastDate.Year, lastDate.Month, 1) + timeSync2;
             }
 
             TimeSpan timeSync = new TimeSpan(lastDate.Day, _span.Hours, _span.Minutes, _span.Seconds);
-            DateTime result = new DateTime(lastDate.Year, lastDate.Month, 1) + timeSync;
-            return result;
+            return new DateTime(lastDate.Year, lastDate.Month, 1) + timeSync;
         }
 
         /// <summary>

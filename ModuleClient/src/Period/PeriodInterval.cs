@@ -53,8 +53,7 @@ namespace ModuleClient.Period
         {
             // The current time is ignored, so a last date far in the past gives a next date that
             // is already due. Adding to a date near MaxValue throws.
-            var dt = lastDate + _span;
-            return dt;
+            return lastDate + _span;
         }
 
         /// <summary>
@@ -100,8 +99,7 @@ namespace ModuleClient.Period
         {
             // The type digit is written straight before the span, for example "21.00:00:00" for
             // one day.
-            var str = string.Format("{0}{1}", Type, _span);
-            return str;
+            return string.Format("{0}{1}", Type, _span);
         }
 
         /// <summary>
@@ -111,8 +109,7 @@ namespace ModuleClient.Period
         public string GetText()
         {
             // Seconds and any part beyond whole days are left out of the text.
-            var str = string.Format("Через каждые {0}дн. {1}ч. {2}м.", _span.Days, _span.Hours, _span.Minutes);
-            return str;
+            return string.Format("Через каждые {0}дн. {1}ч. {2}м.", _span.Days, _span.Hours, _span.Minutes);
         }
     }
 }

@@ -214,14 +214,7 @@ namespace ModuleUpdate.Net
                 if (File.Exists(sFile))
                 {
                     fileStream = new FileStream(sFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    var mes = new 
-                        {
-                            filename,
-                            separator = "|",
-                            lenght = fileStream.Length,
-                            separator2 = "|"
-                        };
-                    string message = String.Concat(mes.filename, mes.separator, mes.lenght, mes.separator2);
+                    string message = String.Concat(filename, "|", fileStream.Length, "|");
 
                     NetWrite(client, message);
                     var buffer = new byte[BufferLength];
@@ -289,8 +282,8 @@ namespace ModuleUpdate.Net
                     do
                     {
                         NetWaitData(_netClient,120); // ожидаем получения
-                        long read = _netClient.Client.Receive(buffer);
-                        fs.Write(buffer, 0, (int)read);
+                        int read = _netClient.Client.Receive(buffer);
+                        fs.Write(buffer, 0, read);
                         current += read;
                     } while (current < lenght);
                     fs.Close();

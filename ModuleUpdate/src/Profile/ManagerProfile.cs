@@ -174,8 +174,7 @@ namespace ModuleUpdate.Profile
 			// The delegate's BeginInvoke runs UpdateNow on a thread pool thread, possibly at the
 			// same time as the background loop updating the same profiles.
 			UpdateMethod d = UpdateNow;
-			IAsyncResult res = d.BeginInvoke(profileCollection, asyncCallback, asyncState);
-			return res;
+			return d.BeginInvoke(profileCollection, asyncCallback, asyncState);
 		}
 
 		/// <summary>
@@ -192,8 +191,7 @@ namespace ModuleUpdate.Profile
 			// Only works with the IAsyncResult returned by BeginUpdateNow; any other kind fails
 			// this cast.
 			UpdateMethod caller = (UpdateMethod)((global::System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
-			bool result = caller.EndInvoke(asyncResult);
-			return result;
+			return caller.EndInvoke(asyncResult);
 		}
 
 		/// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading;
@@ -63,8 +62,6 @@ namespace UpdateClient
                 MessageBox.Show("Ошибка работы с памятью.");
                 Application.Current.MainWindow.Close();
             }
-
-            var mi = new List<System.Windows.Controls.MenuItem>();
 
             // The tray icon must exist before InitializeComponent, because Loaded, Closing and the
             // background-start branch below all touch _notifyIcon.

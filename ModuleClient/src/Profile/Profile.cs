@@ -470,8 +470,8 @@ namespace ModuleClient.Profile
             doc.LoadXml("<Profile></Profile>");
 
             XmlNode opNode = doc.CreateElement("ProfileInfo");
-            XmlAttribute atLastUpdateTime = doc.CreateAttribute("autoUpdate");
-            atLastUpdateTime.Value = _autoUpdate.ToString();
+            XmlAttribute atAutoUpdate = doc.CreateAttribute("autoUpdate");
+            atAutoUpdate.Value = _autoUpdate.ToString();
 
             XmlAttribute atLastTime = doc.CreateAttribute("lastUpdateTime");
             // The default DateTime.ToString is culture dependent and drops fractions of a second,
@@ -493,7 +493,7 @@ namespace ModuleClient.Profile
             {
                 if (opNode.Attributes != null)
                 {
-                    opNode.Attributes.Append(atLastUpdateTime);
+                    opNode.Attributes.Append(atAutoUpdate);
                     opNode.Attributes.Append(atLastTime);
                     opNode.Attributes.Append(atName);
                     opNode.Attributes.Append(atDescription);

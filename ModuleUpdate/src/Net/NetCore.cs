@@ -56,8 +56,8 @@ namespace ModuleUpdate.Net
                     // Blocks until the peer sends its one-byte acknowledgement or 120 s run out;
                     // an empty string is never sent and never waits.
                     NetWaitData(client, 120);
-                    var g = new byte[1];
-                    client.Client.Receive(g);
+                    var answer = new byte[1];
+                    client.Client.Receive(answer);
                 }
             }
             catch (Exception ex)
@@ -73,21 +73,21 @@ namespace ModuleUpdate.Net
             {
                 NetWaitData(client, 1800);
 
-                var g = new byte[1024];
+                var readData = new byte[1024];
                 var data = new StringBuilder();
                 // Reads until no bytes are left and none follow within 50 ms, so a long message
                 // that arrives in pieces is read whole.
                 while(client.Available > 0 || (client.Client.Poll(50000, SelectMode.SelectRead) && client.Available > 0))
                 {
                     NetWaitData(client, 120);
-                    var leg = client.Client.Receive(g);
-                    data.Append(Encoding.Default.GetString(g, 0, leg));
+                    var bytes = client.Client.Receive(readData);
+                    data.Append(Encoding.Default.GetString(readData, 0, bytes));
                 }
                 
-                var c = new byte[1];
-                c[0] = 1;
+                var answer = new byte[1];
+                answer[0] = 1;
                 // Acknowledges receipt with byte 1, which NetWrite on the other end waits for.
-                client.Client.Send(c);
+                client.Client.Send(answer);
                 return data.ToString();
             }
             catch (Exception ex)

@@ -122,24 +122,24 @@ namespace ModuleUpdate.Net
                     Profile.Profile profile = managerProfile.GetProfile(profileScenario.ProFilename);
                     if (profile != null && !profile.ReadOnly) // если профиль известен и доступен для записи
                     {
-                        var fifeScenariosOld = new FileScript(profile); //получаем название сценария клиента из которого забираем файлы клиента
-                        fifeScenariosOld.ReGenerate();
-                        FileScript diff = profileScenario.Difference(fifeScenariosOld);           //создаем дифференциальный для отправки
+                        var fileScenariosOld = new FileScript(profile); //получаем название сценария клиента из которого забираем файлы клиента
+                        fileScenariosOld.ReGenerate();
+                        FileScript diff = profileScenario.Difference(fileScenariosOld);           //создаем дифференциальный для отправки
                         List <SFile> fileCollection = diff.GetFileCollection(); //рассчитываем разницу файлов 
                         foreach (SFile file in fileCollection)
                         {
                             NetWrite(_netClient, file.Filename);
                             GetFile(null);
-                            SFile fileOld = fifeScenariosOld.GetFileFromClient(file.Filename);
+                            SFile fileOld = fileScenariosOld.GetFileFromClient(file.Filename);
                             //обновляем hash файлов на старом сценарии
                             if (fileOld != null) fileOld.SetHash(file.GetHash());
                         }
                         NetWrite(_netClient, "ThankYouToo!");
                         NetCloseConnection(_netClient);
                         //сохраняем обновленный сценарий
-                        fifeScenariosOld.Save(_system.GetConfig().ProfilesPath + "/" + profile.GetFilename() + ".scn");
+                        fileScenariosOld.Save(_system.GetConfig().ProfilesPath + "/" + profile.GetFilename() + ".scn");
                         //проверяем на пропавшие файлы из оригинального сценария, в тех что прислал клиент
-                        List<SFile> fileCollection2 = fifeScenariosOld.GetFileCollection();
+                        List<SFile> fileCollection2 = fileScenariosOld.GetFileCollection();
                         foreach (SFile file in fileCollection2)
                         {
                             SFile fileSync = profileScenario.GetFile(file.ClientPath);

@@ -44,16 +44,16 @@ namespace ModuleUpdate.Period
         {
             // DayOfWeek puts Sunday at 0; it is moved to 7 so that 1..7 runs Monday to Sunday and
             // matches the flag index plus one.
-            int bcur = (int)lastDate.DayOfWeek;
-            if (bcur == 0)
-                bcur = 7;
-            for (int i = bcur; i < 8; i++)
+            int lastDateDayOfWeek = (int)lastDate.DayOfWeek;
+            if (lastDateDayOfWeek == 0)
+                lastDateDayOfWeek = 7;
+            for (int i = lastDateDayOfWeek; i < 8; i++)
             {
                 if (_daysOfWeek[i - 1] == '1')
                 {
                     // The same day counts only if the set time is still ahead of lastDate;
                     // otherwise the search moves on to later days.
-                    if (bcur == i)
+                    if (lastDateDayOfWeek == i)
                     {
                         if (lastDate.TimeOfDay < _span)
                             return new DateTime(lastDate.Year, lastDate.Month, lastDate.Day,
@@ -61,17 +61,17 @@ namespace ModuleUpdate.Period
                     }
                     else
                         return new DateTime(lastDate.Year, lastDate.Month, lastDate.Day) +
-                               new TimeSpan(i - bcur, _span.Hours, _span.Minutes, _span.Seconds);
+                               new TimeSpan(i - lastDateDayOfWeek, _span.Hours, _span.Minutes, _span.Seconds);
                 }
             }
-            // Wraps into the next week; the bound includes bcur, so a single flagged day whose
-            // time has passed comes back in 7 days.
-            for (int i = 1; i <= bcur; i++)
+            // Wraps into the next week; the bound includes lastDateDayOfWeek, so a single flagged
+            // day whose time has passed comes back in 7 days.
+            for (int i = 1; i <= lastDateDayOfWeek; i++)
             {
                 if (_daysOfWeek[i - 1] == '1')
                 {
                     return new DateTime(lastDate.Year, lastDate.Month, lastDate.Day) +
-                           new TimeSpan(7 - bcur + i, _span.Hours, _span.Minutes, _span.Seconds);
+                           new TimeSpan(7 - lastDateDayOfWeek + i, _span.Hours, _span.Minutes, _span.Seconds);
                 }
             }
             // Reached only when no day is flagged.

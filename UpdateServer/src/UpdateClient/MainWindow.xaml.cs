@@ -36,7 +36,7 @@ namespace UpdateClient
         private readonly Mutex _appMutex = new Mutex(true, "AppNameClient");
         private ModuleClient.Core.System _system;
         private ManagerProfile _mProf;
-        private Config _fileConfig;
+        private Config _config;
         private bool _shutdown;
         #endregion
 
@@ -109,7 +109,7 @@ namespace UpdateClient
         {
             // The literal "NULL" in MainDir marks a root folder that has not been set; any other
             // value skips the dialog.
-            if (_fileConfig.MainDir != "NULL")
+            if (_config.MainDir != "NULL")
                 return true;
 
             var getmroot = new GetMainRoot{Owner = this};
@@ -117,7 +117,7 @@ namespace UpdateClient
             
             if (getmroot.DialogResult != null && getmroot.DialogResult.Value)
             {
-                _fileConfig.MainDir = getmroot.RootAdr.Text;
+                _config.MainDir = getmroot.RootAdr.Text;
                 // The text starts empty and OK refuses an empty text, so a confirmed dialog always
                 // has Changed set by typing or by the folder picker.
                 return getmroot.Changed;
@@ -132,7 +132,7 @@ namespace UpdateClient
         private void SystemStart()
         {
             _system.Start("config.xml");
-            _fileConfig = _system.GetConfig();
+            _config = _system.GetConfig();
             _mProf = _system.GetManagerProfile();
             UpdateProfTable();
             // The handler is added on every call, and SystemStart runs again after each settings
@@ -156,10 +156,10 @@ namespace UpdateClient
             {}
             // If loading failed, the defaults of a fresh Config are used and ShowRootDialog
             // decides from its MainDir.
-            _fileConfig = tempConfig;
+            _config = tempConfig;
             if (ShowRootDialog())
             {
-                _fileConfig.Save("config.xml");
+                _config.Save("config.xml");
                 SystemStart();
             }
         }
@@ -175,10 +175,10 @@ namespace UpdateClient
             int count = 1;
             foreach(Profile profile in _mProf.GetProfileCollection())
             {
-                var micro = new ProfileData(count, profile.GetName(), profile.GetAutoUpdate(), profile.GetPeriod().GetText(),
+                var profileData = new ProfileData(count, profile.GetName(), profile.GetAutoUpdate(), profile.GetPeriod().GetText(),
                                             profile.GetStatus(), profile.GetNextDate().ToString(),profile.GetDescription());
-                micro.PropertyChanged += OnAutoUpdateChanged;
-                _gridSource.Add(micro);
+                profileData.PropertyChanged += OnAutoUpdateChanged;
+                _gridSource.Add(profileData);
                 count++;
             }
             ProfileTable.Items.Refresh();
@@ -254,24 +254,24 @@ namespace UpdateClient
                     switch (mi.Header.ToString())
                     {
                         case "Настройки конфигурационного файла":
-                            win = new ConfigSettings(_fileConfig){Owner = this};
+                            win = new ConfigSettings(_config){Owner = this};
                             win.ShowDialog();
 
                             if (win.DialogResult != null && (win.DialogResult.Value && win.Changed))
                             {
                                 // Применение настроек конфигурационного файла.
-                                _fileConfig.FileProfiles = win.ProfileFile.Text;
-                                _fileConfig.MainDir = win.RootFolder.Text;
-                                _fileConfig.ProfilesPath = win.ProfileFolder.Text;
-                                _fileConfig.Address = win.ServerIP.Text;
-                                _fileConfig.Port = win.ServerPort.Text;
-                                _fileConfig.TempDir = win.textBoxTempFiles.Text;
+                                _config.FileProfiles = win.ProfileFile.Text;
+                                _config.MainDir = win.RootFolder.Text;
+                                _config.ProfilesPath = win.ProfileFolder.Text;
+                                _config.Address = win.ServerIP.Text;
+                                _config.Port = win.ServerPort.Text;
+                                _config.TempDir = win.textBoxTempFiles.Text;
                                 // A non-numeric interval makes TryParse write 0, and 0 is raised
                                 // to 1, so TimeoutFiles is never 0 after this.
-                                int.TryParse(win.textBoxInterval.Text, out _fileConfig.TimeoutFiles);
-                                if (_fileConfig.TimeoutFiles == 0) _fileConfig.TimeoutFiles = 1;
+                                int.TryParse(win.textBoxInterval.Text, out _config.TimeoutFiles);
+                                if (_config.TimeoutFiles == 0) _config.TimeoutFiles = 1;
 
-                                _fileConfig.FoneStart = win.FoneCheck;
+                                _config.FoneStart = win.FoneCheck;
                                 _system.SaveConfig();
                                 // Stop then SystemStart reloads config.xml, so the values saved
                                 // just before take effect.
@@ -281,9 +281,9 @@ namespace UpdateClient
                             break;
 
                         case "Выход":
-                            var msimsg = MessageBox.Show("Вы уверены что хотите остановить обновление?",
+                            var answer = MessageBox.Show("Вы уверены что хотите остановить обновление?",
                                                          "Внимание!", MessageBoxButton.YesNo);
-                            if (msimsg == MessageBoxResult.Yes)
+                            if (answer == MessageBoxResult.Yes)
                             {
                                 _gridSource.Clear();
                                 // The timer is stopped first so no tick rebuilds the table while

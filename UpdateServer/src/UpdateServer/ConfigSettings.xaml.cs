@@ -8,32 +8,32 @@ namespace UpdateServer
     public partial class ConfigSettings
     {
         /// <summary>
-        /// Values are read from _fileConfig only when the window loads; this class never writes
+        /// Values are read from _config only when the window loads; this class never writes
         /// them back.
         /// </summary>
-        private readonly Config _fileConfig;
+        private readonly Config _config;
         public bool Changed=false;
         public bool FoneCheck=false;
 
-        public ConfigSettings(Config fileConfig)
+        public ConfigSettings(Config config)
         {
             InitializeComponent();
-            _fileConfig=fileConfig;
+            _config=config;
         }
 
         private void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            RootFolder.Text =_fileConfig.MainDir;
-            ProfileFolder.Text =_fileConfig.ProfilesPath;
-            ProfileFile.Text =_fileConfig.FileProfiles;
-            ServerIP.Text =_fileConfig.Address;
-            ServerPort.Text =_fileConfig.Port;
-            textBoxTempFiles.Text=_fileConfig.TempDir;
-            checkBoxFone.IsChecked=_fileConfig.FoneStart;
+            RootFolder.Text =_config.MainDir;
+            ProfileFolder.Text =_config.ProfilesPath;
+            ProfileFile.Text =_config.FileProfiles;
+            ServerIP.Text =_config.Address;
+            ServerPort.Text =_config.Port;
+            textBoxTempFiles.Text=_config.TempDir;
+            checkBoxFone.IsChecked=_config.FoneStart;
             // FoneCheck is copied from the config because no Checked or Unchecked event fires when
             // IsChecked is set to false here.
-            FoneCheck=_fileConfig.FoneStart;
-            textBoxInterval.Text=_fileConfig.TimeoutFiles.ToString();
+            FoneCheck=_config.FoneStart;
+            textBoxInterval.Text=_config.TimeoutFiles.ToString();
 
             // Filling the fields above fires the TextChanged and Checked handlers, which set
             // Changed, so it is reset last to keep an unedited form from reporting a change.
@@ -48,8 +48,8 @@ namespace UpdateServer
                 Description = "Укажите корневой каталог:"
             };
                
-            var waskOfFile = folderBrowserDialog1.ShowDialog();
-            if (waskOfFile == System.Windows.Forms.DialogResult.OK)
+            var result = folderBrowserDialog1.ShowDialog();
+            if (result == System.Windows.Forms.DialogResult.OK)
             {
                 // Setting Text fires the TextChanged handler, which marks Changed; cancelling
                 // leaves both field and flag as they were.
@@ -66,8 +66,8 @@ namespace UpdateServer
 
                 };
 
-            var waskOfFile = folderBrowserDialog1.ShowDialog();
-            if (waskOfFile == System.Windows.Forms.DialogResult.OK)
+            var result = folderBrowserDialog1.ShowDialog();
+            if (result == System.Windows.Forms.DialogResult.OK)
             {
                 ProfileFolder.Text=folderBrowserDialog1.SelectedPath;
             }
@@ -117,8 +117,8 @@ namespace UpdateServer
                     Description = "Укажите путь к каталогу временных файлов:",
                 };
 
-            var waskOfFile = folderBrowserDialog1.ShowDialog();
-            if (waskOfFile == System.Windows.Forms.DialogResult.OK)
+            var result = folderBrowserDialog1.ShowDialog();
+            if (result == System.Windows.Forms.DialogResult.OK)
             {
                 textBoxTempFiles.Text=folderBrowserDialog1.SelectedPath;
             }
